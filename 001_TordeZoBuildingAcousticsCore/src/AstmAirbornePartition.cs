@@ -43,7 +43,7 @@ namespace TordeZo.BuildingAcoustics.Core
 
             // Recomputed here because the base constructor ran with the impact defaults before
             // UseBigArea and the constants were overridden above.
-            BgCorrAvgL2 = BackgroundCorrection(AvgL2, AvgB2, limit: -1, maximumFrequencyIndex: 21, UseBigArea);
+            BgCorrAvgL2 = BackgroundCorrection(AvgL2, AvgB2, digits: -1, maxFrequencyIndex: 21, UseBigArea);
             Diff = Difference(AvgL1, BgCorrAvgL2);
 
             // For facade tests, every method except the calibrated source lowers the level

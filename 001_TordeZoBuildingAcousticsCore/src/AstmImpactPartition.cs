@@ -29,7 +29,7 @@ namespace TordeZo.BuildingAcoustics.Core
             }
             AvgL2 = Aggregate(L2);
             // Sound at or below the background gives -1, and only indices up to 21 are corrected.
-            BgCorrAvgL2 = BackgroundCorrection(AvgL2, AvgB2, limit: -1, maximumFrequencyIndex: 21, UseBigArea);
+            BgCorrAvgL2 = BackgroundCorrection(AvgL2, AvgB2, digits: -1, maxFrequencyIndex: 21, UseBigArea);
             // Eas is rounded to three significant figures here, replacing the unrounded value set
             // by the base class.
             Eas = ThreeSignificantFigures(EquivalentAbsorptionSurface(AvgT2, ReceivingRoomVolume));

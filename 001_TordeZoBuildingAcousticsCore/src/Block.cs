@@ -8,7 +8,7 @@ namespace TordeZo.BuildingAcoustics.Core
         public int Position { get; }
         public OxyColor Color => GetColor();
 
-        public Block(Group group, int position)
+        public Block(Group group, int position = 0)
         {
             Group = group;
             Position = position;

@@ -52,7 +52,7 @@ internal class Iso140AirbornePartition : Iso140ImpactPartition
         // and which block is shown in the flanking calculation tree.
         ReferenceBlock = _testArrangement switch
         {
-            TestArrangement.SmallBuildingElement => Blocks.ReferenceRPrimemax,
+            TestArrangement.FullSizeTestOpening => Blocks.ReferenceRPrimemax,
             TestArrangement.ReducedSizeBuildingElement => Blocks.ReferenceRPrimeF,
             _ => Blocks.ReferenceDnCommaeCommaF
         };
@@ -146,8 +146,8 @@ internal class Iso140AirbornePartition : Iso140ImpactPartition
             return group;
         var group2 = _testArrangement switch 
         {
-            TestArrangement.SmallBuildingElement => Group.RPrimeF,
-            TestArrangement.ReducedSizeBuildingElement => Group.RPrimeF2,
+            TestArrangement.FullSizeTestOpening => Group.RPrimeF,
+            TestArrangement.ReducedSizeBuildingElement => Group.RPrimeM,
             _ => Group.DnCommaeCommaF,
         };  
         // With no reference, the result is only relabelled as the flanking-limited group, and no
@@ -162,7 +162,7 @@ internal class Iso140AirbornePartition : Iso140ImpactPartition
 
         switch (_testArrangement)
         {
-            case TestArrangement.SmallBuildingElement:
+            case TestArrangement.FullSizeTestOpening:
             {
                 // A small element keeps its group only when the reference exceeds the result by at
                 // least FlankingBigArea in every band; otherwise it is reported as a

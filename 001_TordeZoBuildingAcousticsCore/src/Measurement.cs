@@ -230,7 +230,7 @@ namespace TordeZo.BuildingAcoustics.Core
                 builder.Append("End:\t\t");
                 builder.AppendLine(EndTime.ToString("yyyy-MM-dd, HH:mm:ss"));
 
-                if (Block.Group == Group.None)
+                if (Block.Group == Group.NA)
                     builder.Append(Is1ThirdOctave ? Properties.Resources.Body_GetInfoNotAssigned : Properties.Resources.Body_GetInfoNotAssignable);
                 else
                 {

@@ -559,7 +559,7 @@ namespace TordeZo.BuildingAcoustics.Core
         /// sign = −1 averages transmission values in the energy domain of −L; the correction is
         /// added to each band before averaging, and the result is rounded to 0.1 dB.
         /// </summary>
-        protected static double[] AggregateResult(List<double[]> list, int sign, double correction = 0)
+        protected static double[] AggregateResult(List<double[]> list, int sign = 1, double correction = 0)
         {
             if (list.Count == 0) { return null; }
 
@@ -651,12 +651,12 @@ namespace TordeZo.BuildingAcoustics.Core
             return Round(TenLog10(value, count), digits);
         }
 
-        protected static double TenLog10(double value, int count)
+        protected static double TenLog10(double value, int count = 1)
         {
             return ReferenceArea * Math.Log10(value / count);
         }
 
-        public static double Round(double value, int digits)
+        public static double Round(double value, int digits = 1)
         {
             // Negative digits means no rounding. Midpoints go away from zero, so 2.45 rounds to
             // 2.5 and not to the banker's 2.4.
