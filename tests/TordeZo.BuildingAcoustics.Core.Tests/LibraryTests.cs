@@ -1,0 +1,138 @@
+using System.Text;
+using TordeZo.BuildingAcoustics.Core;
+using TordeZo.BuildingAcoustics.Core.Properties;
+using Xunit;
+
+namespace TordeZo.BuildingAcoustics.Core.Tests;
+
+public class LibraryTests
+{
+    private static double[] Flat(double value) => Enumerable.Repeat(value, 21).ToArray();
+
+    /// <summary>
+    /// An ISO 16283-1 airborne project with two positions, receiving room 50 m³, area 10 m².
+    /// </summary>
+    private static Partition Airborne(params (Group Group, int Position, double[] Data)[] measurements)
+    {
+        var settings = new ProjectSettings
+        {
+            Mapping = Mapping.CreateDefault(),
+            Positions = 2,
+            ResultEnabledList = ResultEnabled.CreateDefault(StandardFamily.Iso16283, StandardPart.Airborne),
+        };
+        var list = measurements.Select(m => new Measurement("", settings.Mapping, new Block(m.Group, m.Position), m.Data, "")).ToList();
+        var partition = PartitionFactory.CreatePartition(StandardFamily.Iso16283, StandardPart.Airborne, SoundSource.TappingMachine,
+            TestArrangement.FullSizeTestOpening, MeasurementMethod.ElementLoudspeaker, list, settings, 50, 50, 10, 45);
+        partition.Calculate();
+        return partition;
+    }
+
+    private static Partition Airborne(double[] l1Second, double[] b2, double[] t2) => Airborne(
+        (Group.L1, 1, Flat(100)), (Group.L1, 2, l1Second), (Group.L2, 1, Flat(50)), (Group.L2, 2, Flat(50)),
+        (Group.B2, 0, b2), (Group.T2, 0, t2));
+
+    [Fact]
+    public void Iso16283AirborneRatesDnTwAsWorkedOutFromIso717()
+    {
+        // D = 100 − 50 = 50 dB in every band; T = 1 s gives DnT = 50 + 10·lg(1/0.5) = 53.0 dB.
+        // Shift +1: the deficiencies (reference + 1 − 53.0) above zero are 1, 2, 3 and 4 × 5 = 26 ≤ 32;
+        // shift +2 gives 1+2+3+4+5×5 = 35 > 32. DnT,w = 52 + 1 = 53.
+        var partition = Airborne(Flat(100), Flat(30), Flat(1.0));
+
+        Assert.Equal(53, partition.Rating[Group.DnT]);
+        Assert.Equal(53.0, partition.Result[Group.DnT][10]);
+        // D,w: flat 50 dB, shift −2 gives 26 ≤ 32, shift −1 gives 35: 52 − 2 = 50.
+        Assert.Equal(50, partition.Rating[Group.D]);
+    }
+
+    [Fact]
+    public void SourceLevelsAreAveragedEnergetically()
+    {
+        // Two L1 positions of 100 and 90 dB: each position's D is averaged on −D, giving
+        // −10·lg((10^−5 + 10^−4)/2) = 42.6 dB for (50, 40).
+        var partition = Airborne(Flat(90), Flat(30), Flat(0.5));
+
+        Assert.Equal(42.6, partition.Result[Group.D][10]);
+    }
+
+    [Theory]
+    // ≥ 10 dB above the background: no correction. 7 dB: 10·lg(10^5 − 10^4.3) = 49.0 dB.
+    // 5 dB: 1.3 dB is taken off and the band is flagged.
+    [InlineData(35, 50.0, false)]
+    [InlineData(43, 51.0, false)]
+    [InlineData(45, 51.3, true)]
+    public void BackgroundCorrectionFollowsTheLevelDifference(double background, double expectedD, bool flagged)
+    {
+        var partition = Airborne(Flat(100), Flat(background), Flat(0.5));
+
+        Assert.Equal(expectedD, partition.Result[Group.D][10]);
+        Assert.Equal(flagged, partition.Flags[10]);
+    }
+
+    [Fact]
+    public void UncertaintyShiftsTheReferenceInTenthDecibels()
+    {
+        // DnT = 53.01 flat: shift +1.6 gives 0.6+1.6+2.6+3.6+4.6×5 = 31.4 ≤ 32, +1.7 gives 32.3.
+        var settings = new ProjectSettings
+        {
+            Mapping = Mapping.CreateDefault(), Positions = 1, Uncertainty = true,
+            ResultEnabledList = ResultEnabled.CreateDefault(StandardFamily.Iso16283, StandardPart.Airborne),
+        };
+        var list = new[] { (Group.L1, 1, 100.0), (Group.L2, 1, 50.0), (Group.T2, 0, 1.0) }
+            .Select(m => new Measurement("", settings.Mapping, new Block(m.Item1, m.Item2), Flat(m.Item3), "")).ToList();
+        var partition = PartitionFactory.CreatePartition(StandardFamily.Iso16283, StandardPart.Airborne, SoundSource.TappingMachine,
+            TestArrangement.FullSizeTestOpening, MeasurementMethod.ElementLoudspeaker, list, settings, 50, 50, 10, 45);
+        partition.Calculate();
+
+        Assert.Equal(53.6, partition.Rating[Group.DnT], 6);
+        Assert.Equal(53.6 - 52, partition.ShiftedReference[Group.DnT][10] - Const.AirborneReferenceContour[10], 6);
+    }
+
+    [Fact]
+    public void MissingReverberationTimeIsNamedAndOnlyTheDifferenceIsRated()
+    {
+        var partition = Airborne((Group.L1, 1, Flat(100)), (Group.L1, 2, Flat(100)), (Group.L2, 1, Flat(50)), (Group.L2, 2, Flat(50)));
+
+        Assert.Equal(string.Format(Resources.Error_MissingBlock, "T2"), partition.GetMessage());
+        // D needs no reverberation time, so the project stays valid for it alone.
+        Assert.True(double.IsNaN(partition.Rating[Group.DnT]));
+        Assert.All(partition.Result[Group.DnT], value => Assert.True(double.IsNaN(value)));
+        Assert.Equal(50, partition.Rating[Group.D]);
+    }
+
+    private const string Report = "XL3 Sound Insulation Report\n" +
+        "\tDevice Info:\tXL3, SNo. A2A-00001-E0\n" +
+        "\tStandard:\t{0}\n" +
+        "\tType:\tAirborne\n" +
+        "\tSource Positions:\t2\n" +
+        "\tMic Sensitivity:\t42.0 mV/Pa\n" +
+        "\tUnit:\tm\n" +
+        "\tReceiving room volume:\t50.0\n" +
+        "# Results\n" +
+        "\tDnT,w:\t53\n";
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Xl3ReportChecksumMustMatchEveryByte(bool changeOneByte)
+    {
+        var body = string.Format(Report, Standards.FamilyToString(StandardFamily.Iso16283));
+        var lines = new StringBuilder();
+        foreach (var line in body.TrimEnd('\n').Split('\n'))
+            lines.AppendLine(line);
+        var checksum = CheckSum.Compute("A2A-00001-E0", Encoding.ASCII.GetBytes(lines.ToString()));
+        var text = (changeOneByte ? body.Replace("53", "54") : body) + "#CheckSum\n" + checksum + "\n";
+
+        if (changeOneByte)
+        {
+            var ex = Assert.Throws<InvalidDataException>(() => Parser.PreParseXl3Si(new StringReader(text)));
+            Assert.Equal(Resources.Error_WrongChecksum, ex.Message);
+        }
+        else
+        {
+            var properties = Parser.PreParseXl3Si(new StringReader(text));
+            Assert.Equal(StandardFamily.Iso16283, properties.StandardFamily);
+            Assert.Equal(50, properties.ReceivingRoomVolume);
+        }
+    }
+}
