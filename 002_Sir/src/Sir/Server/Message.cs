@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using Sir.Server.GeneratedCode;
 using Sir.Server.GeneratedCode.Enums;
-using Sir.Server.GeneratedCode.Structs;
+using static Sir.Server.GeneratedCode.Structs;
 using BA = TordeZo.BuildingAcoustics.Core;
 using SOOPC = TordeZo.BuildingAcoustics.Core.OnBoard;
 

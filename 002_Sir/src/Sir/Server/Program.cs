@@ -3,7 +3,7 @@ using System.Reflection;
 using Sir.Server;
 using Sir.Server.GeneratedCode;
 using Sir.Server.GeneratedCode.Enums;
-using Sir.Server.GeneratedCode.Structs;
+using static Sir.Server.GeneratedCode.Structs;
 using BA = TordeZo.BuildingAcoustics.Core;
 using SOOPC = TordeZo.BuildingAcoustics.Core.OnBoard;
 using System.Text;
@@ -367,8 +367,8 @@ class Program
         {
             // The ASTM field part takes its method from AstmMethod; every other standard uses
             // MeasurementMethod.
-            String methodConfiguration = CalculationSetup.StandardFamily == BA.StandardFamily.ASTM &&
-                                      CalculationSetup.StandardPart == BA.StandardPart.ASTM_Field ?
+            String methodConfiguration = CalculationSetup.StandardFamily == BA.StandardFamily.Astm &&
+                                      CalculationSetup.StandardPart == BA.StandardPart.Facade ?
                                       CalculationSetup.AstmMethod.ToString(): CalculationSetup.MeasurementMethod.ToString();
 
             CalculationObject = new TordeZo.BuildingAcoustics.Core.OnBoard.CalculationObject(
@@ -482,9 +482,9 @@ class Program
                 CalculationStatus == CDotNetSvrSIRCalcStatus.Enum.WARNING) {
                 // The adaptation terms are only applied for ISO 10140 impact measurements with a
                 // machine source.
-                bool doAdaption = CalculationSetup.StandardFamily == BA.StandardFamily.ISO140 &&
-                    CalculationSetup.SoundSource == BA.SoundSource.Machine &&
-                    CalculationSetup.StandardPart == BA.StandardPart.ISO10140_Impact;
+                bool doAdaption = CalculationSetup.StandardFamily == BA.StandardFamily.Iso140 &&
+                    CalculationSetup.SoundSource == BA.SoundSource.TappingMachine &&
+                    CalculationSetup.StandardPart == BA.StandardPart.Impact;
 
                 if (calcResults.FromCalculationResults(CalculationObject.Result,
                     CalculationObject.ShiftedReference, CalculationObject.Rating, 

@@ -1,6 +1,6 @@
 using System;
 using Sir.Server.GeneratedCode;
-using Sir.Server.GeneratedCode.Structs;
+using static Sir.Server.GeneratedCode.Structs;
 
 namespace Sir.Server
 {

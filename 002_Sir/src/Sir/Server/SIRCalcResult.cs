@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Sir.Server.GeneratedCode.Structs;
+using static Sir.Server.GeneratedCode.Structs;
 using Sir.Server.GeneratedCode.Enums;
 
 namespace Sir.Server

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TordeZo.BuildingAcoustics.Core;
 using Sir.Server.GeneratedCode.Enums;
-using Sir.Server.GeneratedCode.Structs;
+using static Sir.Server.GeneratedCode.Structs;
 
 namespace Sir.Server
 {
@@ -118,62 +118,58 @@ namespace Sir.Server
         {
             // 1) Airborne Sound Insulation
             { Group.D,          /* 6 */ CSiTopMenuSelect.Enum.D },           // level difference
-            { Group.DN,         /* 8 */ CSiTopMenuSelect.Enum.DN },          // adapted level difference
-            { Group.DNT,        /* 7 */ CSiTopMenuSelect.Enum.DNT },         // standardized adapted level difference
+            { Group.Dn,         /* 8 */ CSiTopMenuSelect.Enum.DN },          // adapted level difference
+            { Group.DnT,        /* 7 */ CSiTopMenuSelect.Enum.DNT },         // standardized adapted level difference
 
-            { Group.R_prime,    /* 9 */ CSiTopMenuSelect.Enum.R_PR },        // apparent sound reduction index
+            { Group.RPrime,     /* 9 */ CSiTopMenuSelect.Enum.R_PR },        // apparent sound reduction index
 
             // 2) Airborne Sound Insulation for Simplified Method
-            { Group.Dls_2m,     /* 32 */ CSiTopMenuSelect.Enum.GLM_DLS_2M },
-            { Group.DlsN_2m,    /* 33 */ CSiTopMenuSelect.Enum.GLM_DLS_2MN },
-            { Group.DlsNT_2m,   /* 34 */ CSiTopMenuSelect.Enum.GLM_DLS_2MNT },
+            { Group.D2m,        /* 32 */ CSiTopMenuSelect.Enum.GLM_DLS_2M },
+            { Group.D2mComman,  /* 33 */ CSiTopMenuSelect.Enum.GLM_DLS_2MN },
+            { Group.D2mCommanT, /* 34 */ CSiTopMenuSelect.Enum.GLM_DLS_2MNT },
 
-            { Group.R_prime_d,  /* 47 */ CSiTopMenuSelect.Enum.R_PR },        // apparent sound reduction index
+            { Group.RPrimeM,    /* 47 */ CSiTopMenuSelect.Enum.R_PR },        // apparent sound reduction index
 
-            { Group.Dls_20M,    /* 21 */ CSiTopMenuSelect.Enum.GLM_DLS_2M },
-            { Group.DlsN_20M,   /* 22 */ CSiTopMenuSelect.Enum.GLM_DLS_2MN },
-            { Group.DlsNT_20M,  /* 23 */ CSiTopMenuSelect.Enum.GLM_DLS_2MNT },
+            { Group.DlsComma2m, /* 21 */ CSiTopMenuSelect.Enum.GLM_DLS_2M },
+            { Group.DlsComma2mComman, /* 22 */ CSiTopMenuSelect.Enum.GLM_DLS_2MN },
+            { Group.DlsComma2mCommanT, /* 23 */ CSiTopMenuSelect.Enum.GLM_DLS_2MNT },
 
-            { Group.L_n,        /* 13 */ CSiTopMenuSelect.Enum.TM_L_PR_N },   // normalized impact sound level
-            { Group.L_nT,       /* 12 */ CSiTopMenuSelect.Enum.TM_L_PR_NT },  // standardized normalized impact sound level
+            { Group.LPrimen,    /* 13 */ CSiTopMenuSelect.Enum.TM_L_PR_N },   // normalized impact sound level
+            { Group.LPrimenT,   /* 12 */ CSiTopMenuSelect.Enum.TM_L_PR_NT },  // standardized normalized impact sound level
 
-            { Group.L_prime_n,  /* 41 */ CSiTopMenuSelect.Enum.RB_L_PR_FMAX },    // apparent normalized impact sound level
-            { Group.L_prime_nT, /* 30 */ CSiTopMenuSelect.Enum.RB_L_PR_FMAX_VT }, // apparent standardized normalized impact sound level
+            { Group.LPrimeiCommaFmax, /* 41 */ CSiTopMenuSelect.Enum.RB_L_PR_FMAX },    // apparent normalized impact sound level
+            { Group.LPrimeiCommaFmaxCommaVCommaT, /* 30 */ CSiTopMenuSelect.Enum.RB_L_PR_FMAX_VT }, // apparent standardized normalized impact sound level
 
-            { Group.DeltaL,     /* 46 */ CSiTopMenuSelect.Enum.ELM_D },
+            { Group.D45DegreeCommanT, /* 46 */ CSiTopMenuSelect.Enum.ELM_D },
 
-            { Group.R_prime_45, /* 24 */ CSiTopMenuSelect.Enum.ELM_R_PR_45 },
+            { Group.RPrime45Degree, /* 24 */ CSiTopMenuSelect.Enum.ELM_R_PR_45 },
 
             { Group.R,          /* 10 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.D_ne,       /* 11 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.L_n_lab,    /* 14 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.DnCommae,   /* 11 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.Ln,         /* 14 */ CSiTopMenuSelect.Enum.SETTINGS },
 
             { Group.NR,         /* 15 */ CSiTopMenuSelect.Enum.ASTM_NR },
             { Group.NNR,        /* 16 */ CSiTopMenuSelect.Enum.ASTM_NNR },
             { Group.ATL,        /* 17 */ CSiTopMenuSelect.Enum.ASTM_ATL },
             { Group.ISPL,       /* 18 */ CSiTopMenuSelect.Enum.ASTM_ISPL },
-            { Group.AnISPL,     /* 19 */ CSiTopMenuSelect.Enum.ASTM_ANISPL },
+            { Group.ANISPL,     /* 19 */ CSiTopMenuSelect.Enum.ASTM_ANISPL },
             { Group.RTNISPL,    /* 20 */ CSiTopMenuSelect.Enum.ASTM_RTNISPL },
 
             { Group.OINR,       /* 25 */ CSiTopMenuSelect.Enum.ASTM_OINR },
             { Group.AOITL,      /* 26 */ CSiTopMenuSelect.Enum.ASTM_AOITL },
 
-            { Group.Spectrum_C,   /* 27 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.Spectrum_Ctr, /* 28 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.Spectrum_CI,  /* 29 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.DeltaL,          /* 31 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.G,               /* 35 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.LiCommaFmax,     /* 36 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.DeltaLr,         /* 37 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.LnComma0,        /* 38 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.LiCommaFmaxComma0, /* 39 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.LiCommaFmaxCommaVCommaT, /* 40 */ CSiTopMenuSelect.Enum.SETTINGS },
 
-            { Group.D_2m,            /* 31 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.D_2mn,           /* 35 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.D_2mnT,          /* 36 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.R_prime_tr_s,    /* 37 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.R_prime_45_tr_s, /* 38 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.L_prime_nT_max,  /* 39 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.L_prime_n_max,   /* 40 */ CSiTopMenuSelect.Enum.SETTINGS },
-
-            { Group.L_prime_iFmax,   /* 42 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.L_prime_iFmaxV,  /* 43 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.L_prime_iFmaxVT, /* 44 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.L_prime_iFmaxT,  /* 45 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.DnCommaeCommaM,  /* 42 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.RPrimemax,       /* 43 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.RPrimeF,         /* 44 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.DnCommaeCommaF,  /* 45 */ CSiTopMenuSelect.Enum.SETTINGS },
         };
 
         /// <summary>
@@ -183,61 +179,57 @@ namespace Sir.Server
         private static Dictionary<Group, CSiTopMenuSelect.Enum> MapGroupToSiTopMenuSelect_RubberBall = new Dictionary<Group, CSiTopMenuSelect.Enum>() {
 // 1) Airborne Sound Insulation
 { Group.D,          /* 6 */ CSiTopMenuSelect.Enum.D },           // level difference
-{ Group.DN,         /* 8 */ CSiTopMenuSelect.Enum.DN },          // adapted level difference
-{ Group.DNT,        /* 7 */ CSiTopMenuSelect.Enum.DNT },         // standardized adapted level difference
+{ Group.Dn,         /* 8 */ CSiTopMenuSelect.Enum.DN },          // adapted level difference
+{ Group.DnT,        /* 7 */ CSiTopMenuSelect.Enum.DNT },         // standardized adapted level difference
 
-{ Group.R_prime,    /* 9 */ CSiTopMenuSelect.Enum.R_PR },         // apparent sound reduction index
+{ Group.RPrime,     /* 9 */ CSiTopMenuSelect.Enum.R_PR },         // apparent sound reduction index
 
 // 2) Airborne Sound Insulation for Simplified Method
-{ Group.Dls_2m,     /* 32 */ CSiTopMenuSelect.Enum.GLM_DLS_2M },
-{ Group.DlsN_2m,    /* 33 */ CSiTopMenuSelect.Enum.GLM_DLS_2MN },
-{ Group.DlsNT_2m,   /* 34 */ CSiTopMenuSelect.Enum.GLM_DLS_2MNT },
+{ Group.D2m,        /* 32 */ CSiTopMenuSelect.Enum.GLM_DLS_2M },
+{ Group.D2mComman,  /* 33 */ CSiTopMenuSelect.Enum.GLM_DLS_2MN },
+{ Group.D2mCommanT, /* 34 */ CSiTopMenuSelect.Enum.GLM_DLS_2MNT },
 
-{ Group.R_prime_d,  /* 47 */ CSiTopMenuSelect.Enum.R_PR },         // apparent sound reduction index
+{ Group.RPrimeM,    /* 47 */ CSiTopMenuSelect.Enum.R_PR },         // apparent sound reduction index
 
-{ Group.Dls_20M,    /* 21 */ CSiTopMenuSelect.Enum.GLM_DLS_2M },
-{ Group.DlsN_20M,   /* 22 */ CSiTopMenuSelect.Enum.GLM_DLS_2MN },
-{ Group.DlsNT_20M,  /* 23 */ CSiTopMenuSelect.Enum.GLM_DLS_2MNT },
+{ Group.DlsComma2m, /* 21 */ CSiTopMenuSelect.Enum.GLM_DLS_2M },
+{ Group.DlsComma2mComman, /* 22 */ CSiTopMenuSelect.Enum.GLM_DLS_2MN },
+{ Group.DlsComma2mCommanT, /* 23 */ CSiTopMenuSelect.Enum.GLM_DLS_2MNT },
 
-{ Group.L_n,        /* 13 */ CSiTopMenuSelect.Enum.RB_L_PR_FMAX },    // normalized impact sound level
-{ Group.L_nT,       /* 12 */ CSiTopMenuSelect.Enum.RB_L_PR_FMAX_VT },   // standardized normalized impact sound level
+{ Group.LPrimen,    /* 13 */ CSiTopMenuSelect.Enum.RB_L_PR_FMAX },    // normalized impact sound level
+{ Group.LPrimenT,   /* 12 */ CSiTopMenuSelect.Enum.RB_L_PR_FMAX_VT },   // standardized normalized impact sound level
 
-{ Group.L_prime_n,  /* 41 */ CSiTopMenuSelect.Enum.RB_L_PR_FMAX },    // apparent normalized impact sound level
-{ Group.L_prime_nT, /* 30 */ CSiTopMenuSelect.Enum.RB_L_PR_FMAX_VT },   // apparent standardized normalized impact sound level
+{ Group.LPrimeiCommaFmax, /* 41 */ CSiTopMenuSelect.Enum.RB_L_PR_FMAX },    // apparent normalized impact sound level
+{ Group.LPrimeiCommaFmaxCommaVCommaT, /* 30 */ CSiTopMenuSelect.Enum.RB_L_PR_FMAX_VT },   // apparent standardized normalized impact sound level
 
-{ Group.DeltaL,     /* 46 */ CSiTopMenuSelect.Enum.ELM_D },
-{ Group.R_prime_45, /* 24 */ CSiTopMenuSelect.Enum.ELM_R_PR_45 },
+{ Group.D45DegreeCommanT, /* 46 */ CSiTopMenuSelect.Enum.ELM_D },
+{ Group.RPrime45Degree, /* 24 */ CSiTopMenuSelect.Enum.ELM_R_PR_45 },
 
 { Group.R,          /* 10 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.D_ne,       /* 11 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.L_n_lab,    /* 14 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.DnCommae,   /* 11 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.Ln,         /* 14 */ CSiTopMenuSelect.Enum.SETTINGS },
 
 { Group.NR,         /* 15 */ CSiTopMenuSelect.Enum.ASTM_NR },
 { Group.NNR,        /* 16 */ CSiTopMenuSelect.Enum.ASTM_NNR },
 { Group.ATL,        /* 17 */ CSiTopMenuSelect.Enum.ASTM_ATL },
 { Group.ISPL,       /* 18 */ CSiTopMenuSelect.Enum.ASTM_ISPL },
-{ Group.AnISPL,     /* 19 */ CSiTopMenuSelect.Enum.ASTM_ANISPL },
+{ Group.ANISPL,     /* 19 */ CSiTopMenuSelect.Enum.ASTM_ANISPL },
 { Group.RTNISPL,    /* 20 */ CSiTopMenuSelect.Enum.ASTM_RTNISPL },
 
 { Group.OINR,       /* 25 */ CSiTopMenuSelect.Enum.ASTM_OINR },
 { Group.AOITL,      /* 26 */ CSiTopMenuSelect.Enum.ASTM_AOITL },
 
-{ Group.Spectrum_C,   /* 27 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.Spectrum_Ctr, /* 28 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.Spectrum_CI,  /* 29 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.DeltaL,          /* 31 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.G,               /* 35 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.LiCommaFmax,     /* 36 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.DeltaLr,         /* 37 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.LnComma0,        /* 38 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.LiCommaFmaxComma0, /* 39 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.LiCommaFmaxCommaVCommaT, /* 40 */ CSiTopMenuSelect.Enum.SETTINGS },
 
-{ Group.D_2m,            /* 31 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.D_2mn,           /* 35 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.D_2mnT,          /* 36 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.R_prime_tr_s,    /* 37 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.R_prime_45_tr_s, /* 38 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.L_prime_nT_max,  /* 39 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.L_prime_n_max,   /* 40 */ CSiTopMenuSelect.Enum.SETTINGS },
-
-{ Group.L_prime_iFmax,   /* 42 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.L_prime_iFmaxV,  /* 43 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.L_prime_iFmaxVT, /* 44 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.L_prime_iFmaxT,  /* 45 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.DnCommaeCommaM,  /* 42 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.RPrimemax,       /* 43 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.RPrimeF,         /* 44 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.DnCommaeCommaF,  /* 45 */ CSiTopMenuSelect.Enum.SETTINGS },
         };
 
         /// <summary>
@@ -267,8 +259,8 @@ namespace Sir.Server
             Dictionary<Group, StringValue[]> adaption_terms,
             bool isDocERubberBallImpact)
         {
-            // The rubber-ball map differs from the standard one only for Group.L_n and Group.L_nT,
-            // which go to the RB_L_PR_FMAX entries instead of the TM_L_PR entries.
+            // The rubber-ball map differs from the standard one only for Group.LPrimen and
+            // Group.LPrimenT, which go to the RB_L_PR_FMAX entries instead of the TM_L_PR entries.
             var MapGroupToSiTopMenuSelect_ = isDocERubberBallImpact ? MapGroupToSiTopMenuSelect_RubberBall : MapGroupToSiTopMenuSelect;
 
             try

@@ -50,7 +50,7 @@ namespace TordeZo.BuildingAcoustics.Core.OnBoard
         {
             get 
             {
-                return _standardFamily == StandardFamily.ASTM && _standardPart == StandardPart.Facade;
+                return _standardFamily == StandardFamily.Astm && _standardPart == StandardPart.Facade;
             }
         }
 
@@ -60,14 +60,15 @@ namespace TordeZo.BuildingAcoustics.Core.OnBoard
             // Enum.Parse throws if the names are unknown; family and part must be given.
             _standardFamily = (StandardFamily)Enum.Parse(typeof(StandardFamily), standardFamily);
             _standardPart = (StandardPart)Enum.Parse(typeof(StandardPart), standardPart);
-            // A null or empty source or arrangement falls back to AIRBORNE or HORIZONTAL.
-            _soundSource = !string.IsNullOrEmpty(soundSource) ? (SoundSource)Enum.Parse(typeof(SoundSource), soundSource) : SoundSource.AIRBORNE;
-            _testArrangement = !string.IsNullOrEmpty(testArrangement) ? (TestArrangement)Enum.Parse(typeof(TestArrangement), testArrangement) : TestArrangement.HORIZONTAL;
+            // A null or empty source or arrangement falls back to TappingMachine or
+            // FullSizeTestOpening.
+            _soundSource = !string.IsNullOrEmpty(soundSource) ? (SoundSource)Enum.Parse(typeof(SoundSource), soundSource) : SoundSource.TappingMachine;
+            _testArrangement = !string.IsNullOrEmpty(testArrangement) ? (TestArrangement)Enum.Parse(typeof(TestArrangement), testArrangement) : TestArrangement.FullSizeTestOpening;
 
             _receivingRoomVolume = (double)receivingRoomVolume;
-            // For ASTM facade the measurement method is always NORM140, because the same string is
-            // read as the ASTM method below.
-            _measurementMethod = !isAstmFacade && !string.IsNullOrEmpty(measurementMethod) ? (MeasurementMethod)Enum.Parse(typeof(MeasurementMethod), measurementMethod) : MeasurementMethod.NORM140;
+            // For ASTM facade the measurement method is always ElementLoudspeaker, because the same
+            // string is read as the ASTM method below.
+            _measurementMethod = !isAstmFacade && !string.IsNullOrEmpty(measurementMethod) ? (MeasurementMethod)Enum.Parse(typeof(MeasurementMethod), measurementMethod) : MeasurementMethod.ElementLoudspeaker;
             // For ASTM facade the source-volume field carries the angle of incidence, truncated to
             // an int, and the source room volume stays 0.
             if (isAstmFacade)
@@ -89,8 +90,8 @@ namespace TordeZo.BuildingAcoustics.Core.OnBoard
             _projectSettings.Positions = numPositions;
             _projectSettings.Rt60Method = (Rt60Method)rt60Method;
             _projectSettings.ResultEnabledList = ResultEnabled.CreateDefault(_standardFamily, _standardPart, _soundSource, _testArrangement, _measurementMethod);
-            // With no method string, ASTM facade uses ASTME1332Oita.
-            _projectSettings.AstmMethod = isAstmFacade && !string.IsNullOrEmpty(measurementMethod) ? (AstmMethod)Enum.Parse(typeof(AstmMethod), measurementMethod) : AstmMethod.ASTME1332Oita;
+            // With no method string, ASTM facade uses CalibratedSource.
+            _projectSettings.AstmMethod = isAstmFacade && !string.IsNullOrEmpty(measurementMethod) ? (AstmMethod)Enum.Parse(typeof(AstmMethod), measurementMethod) : AstmMethod.CalibratedSource;
 
             // Updates the assignable blocks for these settings; RemoveCornerFromWarningMessage
             // later reads Blocks.Assignable.
@@ -175,9 +176,9 @@ namespace TordeZo.BuildingAcoustics.Core.OnBoard
             foreach (var block in Blocks.Assignable)
             {
                 // Spaces are removed before comparing because the file prefixes are matched
-                // without spaces. The side-wall correction groups are left out.
+                // without spaces. The corner groups C1 and C2 are left out.
                 if (warningMessage.Replace(" ", string.Empty).Contains(block.ToFilePrefix(_mapping)) &&
-                    block.Group != Group.SeitenwandKorrektur && block.Group != Group.SeitenwandKorrekturRueckseite)
+                    block.Group != Group.C1 && block.Group != Group.C2)
                 {
                     cornerNames.Add(block.GetName(_mapping));
                 }
