@@ -33,6 +33,7 @@ namespace TordeZo.BuildingAcoustics.Core
             { Group.RPrime45Degree, "R'_{" + Const.AnglePlaceholder + "°}" },
             { Group.DnCommae, "D_{n,e}" },
             { Group.Ln, "L_{n}" },
+            { Group.DeltaL, "ΔL" },
             { Group.LPrimeiCommaFmaxCommaVCommaT, "L'_{i,Fmax,V,T}" },
             { Group.D2m, "D_{2m}" },
             { Group.D2mComman, "D_{2m,n}" },

@@ -144,11 +144,16 @@ internal class Iso140AirbornePartition : Iso140ImpactPartition
             return group;
         if (group != Group.R && group != Group.DnCommae)
             return group;
+        // The flanking-limited (measured, not flanking-corrected) group of each arrangement. It is
+        // the group MainViewModel.SpecialImportGetResult of the next project reads as that
+        // project's reference: R' (with R) for the full-size opening, R'M (with R) for a
+        // reduced-size building element and Dn,e,M (with Dn,e) for a technical element. The
+        // reference groups R'max, R'F and Dn,e,F are those of the imported blocks only.
         var group2 = _testArrangement switch 
         {
-            TestArrangement.FullSizeTestOpening => Group.RPrimeF,
+            TestArrangement.FullSizeTestOpening => Group.RPrime,
             TestArrangement.ReducedSizeBuildingElement => Group.RPrimeM,
-            _ => Group.DnCommaeCommaF,
+            _ => Group.DnCommaeCommaM,
         };  
         // With no reference, the result is only relabelled as the flanking-limited group, and no
         // flanking calculation is recorded.
@@ -164,9 +169,9 @@ internal class Iso140AirbornePartition : Iso140ImpactPartition
         {
             case TestArrangement.FullSizeTestOpening:
             {
-                // A small element keeps its group only when the reference exceeds the result by at
-                // least FlankingBigArea in every band; otherwise it is reported as a
-                // flanking-limited value.
+                // A full-size opening keeps its group only when the reference R'max exceeds the
+                // result by at least FlankingBigArea in every band; otherwise it is reported as the
+                // flanking-limited R'.
                 if (Difference(Reference, Result[group]).All(x => x >= FlankingBigArea))
                 {
                     ResultAfterFlankingCorrection = new Calculation(CalculationType.AfterFlanking, new Block(group), Result[group], Mapping, "", 45);

@@ -601,8 +601,9 @@ namespace TordeZo.BuildingAcoustics.Core
         }
 
         /// <summary>
-        /// Uses bands 2 to 18 with A-weighting offsets; contour must not be null even when d is
-        /// present.
+        /// ASTM E1332: 100.13 − 10·lg Σ 10^((Lf + Af − TLf)/10) over bands 2 to 19 (80 Hz to
+        /// 4000 Hz), the range whose A-weighted reference spectrum sums to the constant 100.13 dB.
+        /// Contour must not be null even when d is present.
         /// </summary>
         protected static double AstmRating(double[] d, double[] contour)
         {
@@ -612,7 +613,7 @@ namespace TordeZo.BuildingAcoustics.Core
 
             double sum = 0;
 
-            for (var i = 2; i < 19; i++) {
+            for (var i = 2; i <= 19; i++) {
                 sum += Pow10Div10(contour[i] - d[i] + Const.Afilter[i]);
             }
 

@@ -267,9 +267,11 @@ namespace TordeZo.BuildingAcoustics.Core
         }
 
         /// <summary>
-        /// Uncertainty correction for the chosen family and part. For ISO 10140 it is 1.2 for
-        /// airborne; for impact it is 1.1 for delta groups and 1.5 otherwise. Families not listed
-        /// throw.
+        /// Uncertainty correction for the chosen family and part (ISO 12999-1 single-number
+        /// values). Field families (situation B) give 0.9 for airborne and facade and 1.0 for
+        /// impact; for ISO 10140 (laboratory, situation A) it is 1.2 for airborne; for impact it
+        /// is 1.1 for delta groups and 1.5 otherwise. ASTM, whose projects never show an
+        /// uncertainty, throws.
         /// </summary>
         public static double ToUncertaintyCorrectionValue(StandardFamily standardFamily, StandardPart standardPart,
             Group group)
@@ -277,6 +279,9 @@ namespace TordeZo.BuildingAcoustics.Core
             switch (standardFamily)
             {
                 case StandardFamily.Iso16283:
+                case StandardFamily.Iso140:
+                case StandardFamily.Gbt19889:
+                case StandardFamily.DocE:
                 case StandardFamily.Sia181:
                 case StandardFamily.Din4109:
                 case StandardFamily.BB93:

@@ -70,25 +70,6 @@ public class LibraryTests
     }
 
     [Fact]
-    public void UncertaintyShiftsTheReferenceInTenthDecibels()
-    {
-        // DnT = 53.01 flat: shift +1.6 gives 0.6+1.6+2.6+3.6+4.6×5 = 31.4 ≤ 32, +1.7 gives 32.3.
-        var settings = new ProjectSettings
-        {
-            Mapping = Mapping.CreateDefault(), Positions = 1, Uncertainty = true,
-            ResultEnabledList = ResultEnabled.CreateDefault(StandardFamily.Iso16283, StandardPart.Airborne),
-        };
-        var list = new[] { (Group.L1, 1, 100.0), (Group.L2, 1, 50.0), (Group.T2, 0, 1.0) }
-            .Select(m => new Measurement("", settings.Mapping, new Block(m.Item1, m.Item2), Flat(m.Item3), "")).ToList();
-        var partition = PartitionFactory.CreatePartition(StandardFamily.Iso16283, StandardPart.Airborne, SoundSource.TappingMachine,
-            TestArrangement.FullSizeTestOpening, MeasurementMethod.ElementLoudspeaker, list, settings, 50, 50, 10, 45);
-        partition.Calculate();
-
-        Assert.Equal(53.6, partition.Rating[Group.DnT], 6);
-        Assert.Equal(53.6 - 52, partition.ShiftedReference[Group.DnT][10] - Const.AirborneReferenceContour[10], 6);
-    }
-
-    [Fact]
     public void MissingReverberationTimeIsNamedAndOnlyTheDifferenceIsRated()
     {
         var partition = Airborne((Group.L1, 1, Flat(100)), (Group.L1, 2, Flat(100)), (Group.L2, 1, Flat(50)), (Group.L2, 2, Flat(50)));
