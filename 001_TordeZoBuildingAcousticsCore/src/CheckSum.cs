@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -10,20 +11,16 @@ namespace TordeZo.BuildingAcoustics.Core
     /// </summary>
     internal static class CheckSum
     {
-        internal static string Compute(string deviceSerialNumber, byte[] bytes)
-        {
-            using (var sha = SHA256.Create())
-            {
-                var serialNumber = Encoding.ASCII.GetBytes(deviceSerialNumber ?? string.Empty);
-                sha.TransformBlock(serialNumber, 0, serialNumber.Length, null, 0);
-                sha.TransformFinalBlock(bytes, 0, bytes.Length);
-                return Convert.ToHexString(sha.Hash);
-            }
-        }
-
         public static bool Check(string deviceSerialNumber, byte[] bytes, string expected)
         {
-            return expected != null && string.Equals(Compute(deviceSerialNumber, bytes), expected, StringComparison.OrdinalIgnoreCase);
+            if (expected == null)
+            {
+                return false;
+            }
+
+            var serialNumber = Encoding.ASCII.GetBytes(deviceSerialNumber ?? string.Empty);
+            var hash = SHA256.HashData(serialNumber.Concat(bytes).ToArray());
+            return string.Equals(Convert.ToHexString(hash), expected, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

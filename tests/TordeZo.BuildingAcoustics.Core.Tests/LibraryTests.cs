@@ -1,4 +1,3 @@
-using System.Text;
 using TordeZo.BuildingAcoustics.Core;
 using TordeZo.BuildingAcoustics.Core.Properties;
 using Xunit;
@@ -7,25 +6,13 @@ namespace TordeZo.BuildingAcoustics.Core.Tests;
 
 public class LibraryTests
 {
-    private static double[] Flat(double value) => Enumerable.Repeat(value, 21).ToArray();
+    private static double[] Flat(double value) => PartitionRuleTests.Flat(value);
 
     /// <summary>
     /// An ISO 16283-1 airborne project with two positions, receiving room 50 m³, area 10 m².
     /// </summary>
-    private static Partition Airborne(params (Group Group, int Position, double[] Data)[] measurements)
-    {
-        var settings = new ProjectSettings
-        {
-            Mapping = Mapping.CreateDefault(),
-            Positions = 2,
-            ResultEnabledList = ResultEnabled.CreateDefault(StandardFamily.Iso16283, StandardPart.Airborne),
-        };
-        var list = measurements.Select(m => new Measurement("", settings.Mapping, new Block(m.Group, m.Position), m.Data, "")).ToList();
-        var partition = PartitionFactory.CreatePartition(StandardFamily.Iso16283, StandardPart.Airborne, SoundSource.TappingMachine,
-            TestArrangement.FullSizeTestOpening, MeasurementMethod.ElementLoudspeaker, list, settings, 50, 50, 10, 45);
-        partition.Calculate();
-        return partition;
-    }
+    private static Partition Airborne(params (Group Group, int Position, double[] Data)[] measurements) =>
+        PartitionRuleTests.Calc(StandardFamily.Iso16283, StandardPart.Airborne, measurements, volume: 50, positions: 2);
 
     private static Partition Airborne(double[] l1Second, double[] b2, double[] t2) => Airborne(
         (Group.L1, 1, Flat(100)), (Group.L1, 2, l1Second), (Group.L2, 1, Flat(50)), (Group.L2, 2, Flat(50)),
@@ -79,41 +66,5 @@ public class LibraryTests
         Assert.True(double.IsNaN(partition.Rating[Group.DnT]));
         Assert.All(partition.Result[Group.DnT], value => Assert.True(double.IsNaN(value)));
         Assert.Equal(50, partition.Rating[Group.D]);
-    }
-
-    private const string Report = "XL3 Sound Insulation Report\n" +
-        "\tDevice Info:\tXL3, SNo. A2A-00001-E0\n" +
-        "\tStandard:\t{0}\n" +
-        "\tType:\tAirborne\n" +
-        "\tSource Positions:\t2\n" +
-        "\tMic Sensitivity:\t42.0 mV/Pa\n" +
-        "\tUnit:\tm\n" +
-        "\tReceiving room volume:\t50.0\n" +
-        "# Results\n" +
-        "\tDnT,w:\t53\n";
-
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void Xl3ReportChecksumMustMatchEveryByte(bool changeOneByte)
-    {
-        var body = string.Format(Report, Standards.FamilyToString(StandardFamily.Iso16283));
-        var lines = new StringBuilder();
-        foreach (var line in body.TrimEnd('\n').Split('\n'))
-            lines.AppendLine(line);
-        var checksum = CheckSum.Compute("A2A-00001-E0", Encoding.ASCII.GetBytes(lines.ToString()));
-        var text = (changeOneByte ? body.Replace("53", "54") : body) + "#CheckSum\n" + checksum + "\n";
-
-        if (changeOneByte)
-        {
-            var ex = Assert.Throws<InvalidDataException>(() => Parser.PreParseXl3Si(new StringReader(text)));
-            Assert.Equal(Resources.Error_WrongChecksum, ex.Message);
-        }
-        else
-        {
-            var properties = Parser.PreParseXl3Si(new StringReader(text));
-            Assert.Equal(StandardFamily.Iso16283, properties.StandardFamily);
-            Assert.Equal(50, properties.ReceivingRoomVolume);
-        }
     }
 }

@@ -16,11 +16,11 @@ namespace TordeZo.BuildingAcoustics.Core.Tests;
 /// </summary>
 public class PartitionRuleTests
 {
-    private static double[] Flat(double value) => StandardsCalculateTests.Spectrum(_ => value);
+    internal static double[] Flat(double value) => StandardsCalculateTests.Spectrum(_ => value);
 
     private static double[] Except(double value, int band, double other) => StandardsCalculateTests.Spectrum(i => i == band ? other : value);
 
-    private static Partition Calc(StandardFamily family, StandardPart part, IEnumerable<(Group Group, int Position, double[] Data)> measurements,
+    internal static Partition Calc(StandardFamily family, StandardPart part, IEnumerable<(Group Group, int Position, double[] Data)> measurements,
         SoundSource source = SoundSource.TappingMachine, MeasurementMethod method = MeasurementMethod.ElementLoudspeaker,
         double volume = 31.25, double area = 10, int positions = 1, Action<ProjectSettings> set = null)
     {
