@@ -24,8 +24,13 @@ internal class Iso16283ImpactRubberBallPartition : B2T2Partition
 
     internal Iso16283ImpactRubberBallPartition(ProjectSettings settings, IList<Measurement> measurements, double receivingRoomVolume, StandardFamily family) : base(settings, measurements, receivingRoomVolume, MaxFrequencyIndex)
     {
-        // DeltaLr keeps the NaN rating the base constructor gives every enabled group until a
-        // reference makes it computable, as DeltaL does.
+        // The DeltaLr rating is removed here because DeltaLr gets a spectrum result only and never
+        // a single-number rating.
+        if (Rating.ContainsKey(Group.DeltaLr))
+        {
+            Rating.Remove(Group.DeltaLr);
+        }
+
         StandardFamily = family;
         // Iso10140 uses 15.0 for BigArea instead of the base value.
         if (StandardFamily == StandardFamily.Iso10140)
@@ -126,11 +131,6 @@ internal class Iso16283ImpactRubberBallPartition : B2T2Partition
             if (tempResult3 != null)
             {
                 Result[resultGroup] = Clip(tempResult3);
-                // The single number is the reduction of the A-weighted maximum level,
-                // ΔLiA,Fmax = LiA,Fmax,0 − LiA,Fmax, both summed over the first
-                // MaxFrequencyIndex bands (50 Hz to 630 Hz) as the LiA,Fmax rating above.
-                Rating[resultGroup] = AggregateResult(Add(RefL, Const.AWeighting), MaxFrequencyIndex)
-                    - AggregateResult(Add(tempResult2, Const.AWeighting), MaxFrequencyIndex);
             }
         }
 

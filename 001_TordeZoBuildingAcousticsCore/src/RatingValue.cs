@@ -52,14 +52,10 @@ namespace TordeZo.BuildingAcoustics.Core
                     case Group.D:
                     case Group.RPrime:
                     case Group.R:
+                    case Group.DeltaL:
                         // These groups take a plain "_{w}" subscript after the primed name, with
                         // no placeholder substitution.
                         return Const.Prime(Group.ToString()) + "_{w}";
-                    case Group.DeltaL:
-                        return "ΔL_{w}";
-                    case Group.DeltaLr:
-                        // The reduction of the A-weighted maximum level of the rubber ball.
-                        return "ΔL_{iA,Fmax}";
 
                     case Group.LPrimeiCommaFmaxCommaVCommaT:
                     case Group.LiCommaFmax:

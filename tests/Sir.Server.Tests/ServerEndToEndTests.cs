@@ -118,15 +118,16 @@ public class ServerEndToEndTests
 
     static float[] Bands(Func<int, double> f) => Enumerable.Range(0, 21).Select(i => (float)f(i)).ToArray();
 
-    public static TheoryData<CSiStandard.Enum, CSiPartitionType.Enum, string, string> Standards => new()
+    public static TheoryData<CSiStandard.Enum, CSiPartitionType.Enum, string, string, string> Standards => new()
     {
-        { CSiStandard.Enum.ISO_16283, CSiPartitionType.Enum.AIRBORNE, "Iso16283", "Airborne" },
-        { CSiStandard.Enum.ISO_140, CSiPartitionType.Enum.IMPACT, "Iso140", "Impact" },
+        { CSiStandard.Enum.ISO_16283, CSiPartitionType.Enum.AIRBORNE, "Iso16283", "Airborne", "D,DNT,DN,R_PR" },
+        // A tapping-machine test of ISO 140 takes the tapping-machine result types, not the rubber-ball ones.
+        { CSiStandard.Enum.ISO_140, CSiPartitionType.Enum.IMPACT, "Iso140", "Impact", "TM_L_PR_NT,TM_L_PR_N" },
     };
 
     [Theory]
     [MemberData(nameof(Standards))]
-    public void Calculation_answers_the_ratings_the_library_computes(CSiStandard.Enum standard, CSiPartitionType.Enum part, string family, string libraryPart)
+    public void Calculation_answers_the_ratings_the_library_computes(CSiStandard.Enum standard, CSiPartitionType.Enum part, string family, string libraryPart, string resultTypes)
     {
         var l1 = Bands(i => 92 + 4 * Math.Sin(i / 3.0));
         var l2 = Bands(i => 66 - 1.6 * i + (i % 3));
@@ -151,6 +152,8 @@ public class ServerEndToEndTests
         byte[] results = server.Request(CParams.Enum.DOTNETSVR_SIR_CALC_RESULTS);
 
         Assert.Equal(4 * 244, results.Length);
+        Assert.Equal(resultTypes, string.Join(",", Enumerable.Range(0, expected.Result.Count)
+            .Select(slot => (CSiTopMenuSelect.Enum)BitConverter.ToInt32(results, slot * 244 + 240))));
         int slot = 0;
         foreach (var (group, values) in expected.Result)
         {

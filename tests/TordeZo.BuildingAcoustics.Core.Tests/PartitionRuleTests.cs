@@ -203,16 +203,18 @@ public class PartitionRuleTests
     }
 
     [Theory]
-    [InlineData(SoundSource.TappingMachine, Group.DeltaL)]
-    [InlineData(SoundSource.RubberBall, Group.DeltaLr)]
-    public void MissingReferenceWarnsAndLeavesTheImprovementUnrated(SoundSource source, Group delta)
+    // ΔL keeps a NaN rating until a reference makes it computable; ΔLr never has a rating.
+    [InlineData(SoundSource.TappingMachine, Group.DeltaL, true)]
+    [InlineData(SoundSource.RubberBall, Group.DeltaLr, false)]
+    public void MissingReferenceWarnsAndLeavesTheImprovementUnrated(SoundSource source, Group delta, bool hasRating)
     {
         var partition = Calc(StandardFamily.Iso10140, StandardPart.Impact, [(Group.L2, 1, Flat(60)), (Group.T2, 0, Flat(0.5))], source);
 
         Assert.Contains(Resources.Warning_MissingRefL, partition.GetMessage());
         Assert.False(partition.Result.ContainsKey(delta));
-        Assert.True(double.IsNaN(partition.Rating[delta]));
-        Assert.Equal(partition.Rating.Count - 1, partition.Result.Count);
+        Assert.Equal(hasRating, partition.Rating.ContainsKey(delta));
+        Assert.True(!hasRating || double.IsNaN(partition.Rating[delta]));
+        Assert.Equal(partition.Rating.Count - (hasRating ? 1 : 0), partition.Result.Count);
     }
 
     [Theory]

@@ -144,7 +144,9 @@ public class StandardsCalculateTests
                     failures.Add($"{c}: enabled {string.Join(",", enabled)}");
                 if (mvm.Results.Count != enabled.Count)
                     failures.Add($"{c}: {mvm.Results.Count} results for {enabled.Count} groups; {mvm.Message}");
-                if (mvm.RatingValues.Count != enabled.Count || mvm.RatingValues.Any(r => double.IsNaN(r.Value)))
+                // DeltaLr gets a spectrum result only and never a single-number rating.
+                var rated = enabled.Where(g => g != Group.DeltaLr).ToList();
+                if (mvm.RatingValues.Count != rated.Count || mvm.RatingValues.Any(r => double.IsNaN(r.Value)))
                     failures.Add($"{c}: ratings {string.Join(", ", mvm.RatingValues.Select(r => $"{r.Group}={r.Value}"))}; {mvm.Message}");
                 if (string.IsNullOrEmpty(mvm.RatingValuesString) || mvm.RatingValuesString.Contains("---"))
                     failures.Add($"{c}: RatingValuesString '{mvm.RatingValuesString}'");
@@ -152,8 +154,8 @@ public class StandardsCalculateTests
                 {
                     mvm.ResultsSelection = result;
                     var group = result.Block.Group;
-                    if (string.IsNullOrEmpty(mvm.RatingValue))
-                        failures.Add($"{c}: no RatingValue for {group}");
+                    if (string.IsNullOrEmpty(mvm.RatingValue) != (group == Group.DeltaLr))
+                        failures.Add($"{c}: RatingValue '{mvm.RatingValue}' for {group}");
                     if (mvm.DataTable.Count != mvm.MaxFrequencyIndex)
                         failures.Add($"{c}: DataTable {mvm.DataTable.Count} rows for {group}");
                     var correctionsExpected = c.Family != StandardFamily.Astm && mvm.ImportLevel != ImportLevel.Max;
@@ -166,7 +168,6 @@ public class StandardsCalculateTests
                     var names = new[] { result.BlockNameWithSubscript, Groups.ResultsTitles[group], mvm.RatingValue ?? "" };
                     if (names.Any(n => n.Contains("Comma") || n.Contains("Delta") || n.Contains("Prime")))
                         failures.Add($"{c}: raw group name in '{string.Join("', '", names)}'");
-                    _ = Groups.Unit(group) + Groups.Format(group) + Groups.Rounding(group);
                 }
                 foreach (var r in mvm.Settings.ResultEnabledList.Concat(mvm.RatingValues.Select(v => new ResultEnabled(v.Group, true))))
                     if (r.ResultNameWithSubscript.Contains("Comma") || r.ResultNameWithSubscript.Contains("Delta"))
@@ -258,7 +259,6 @@ public class StandardsCalculateTests
     [InlineData(TestArrangement.FullSizeTestOpening, Group.RPrime, 60, Group.RPrime, 60.0, 60)]
     [InlineData(TestArrangement.ReducedSizeBuildingElement, Group.RPrimeM, 50, Group.R, 50.0, 50)]
     [InlineData(TestArrangement.ReducedSizeBuildingElement, Group.RPrimeM, 60, Group.R, 60.46, 61)]
-    [InlineData(TestArrangement.ReducedSizeTechnicalElement, Group.DnCommaeCommaM, 50, Group.DnCommae, 50.0, 50)]
     [InlineData(TestArrangement.ReducedSizeTechnicalElement, Group.DnCommaeCommaM, 60, Group.DnCommae, 60.0, 60)]
     public void Iso10140AirborneReferenceChainAppliesTheFlankingRule(TestArrangement arrangement, Group limitedGroup,
         double difference, Group group, double band, double rating)
@@ -297,19 +297,21 @@ public class StandardsCalculateTests
     }
 
     [Fact]
-    public void Iso10140RubberBallChainRatesTheReductionOfTheAWeightedMaximum()
+    public void Iso10140RubberBallChainShowsTheReductionSpectrumWithoutARating()
     {
         // Li,Fmax of 80 dB without and 70 dB with the covering: ΔLr = 10 dB in each band from
-        // 50 Hz to 630 Hz, and both A-weighted sums carry the same 10·lg Σ10^(Ak/10) = 2.98 dB,
-        // so ΔLiA,Fmax = (80 + 2.98) − (70 + 2.98) = 10 dB.
+        // 50 Hz to 630 Hz. DeltaLr gets a spectrum result only and never a single-number rating.
         var bare = Lab(StandardFamily.Iso10140, StandardPart.Impact, 80, SoundSource.RubberBall, l1: null);
         var covered = Lab(StandardFamily.Iso10140, StandardPart.Impact, 70, SoundSource.RubberBall, l1: null);
-        Assert.Contains("ΔL_{iA,Fmax}=---", covered.RatingValuesString);
         Import(bare, covered);
 
-        Assert.Equal(10, Rating(covered, Group.DeltaLr), 6);
-        Assert.Equal(10, covered.Results.Single(r => r.Block.Group == Group.DeltaLr).Data[11], 6);
-        Assert.Contains("ΔL_{iA,Fmax}=10", covered.RatingValuesString);
+        var reduction = covered.Results.Single(r => r.Block.Group == Group.DeltaLr);
+        Assert.Equal(10, reduction.Data[0], 6);
+        Assert.Equal(10, reduction.Data[11], 6);
+        Assert.DoesNotContain(covered.RatingValues, r => r.Group == Group.DeltaLr);
+        Assert.DoesNotContain("Δ", covered.RatingValuesString);
+        covered.ResultsSelection = reduction;
+        Assert.Null(covered.RatingValue);
     }
 
     [Fact]

@@ -482,7 +482,7 @@ class Program
                 CalculationStatus == CDotNetSvrSIRCalcStatus.Enum.WARNING) {
                 // The adaptation terms are only applied for ISO 10140 impact measurements with a
                 // machine source.
-                bool doAdaption = CalculationSetup.StandardFamily == BA.StandardFamily.Iso140 &&
+                bool doAdaption = CalculationSetup.StandardFamily == BA.StandardFamily.Iso10140 &&
                     CalculationSetup.SoundSource == BA.SoundSource.TappingMachine &&
                     CalculationSetup.StandardPart == BA.StandardPart.Impact;
 
