@@ -26,7 +26,7 @@ namespace TordeZo.BuildingAcoustics.Core
         /// </summary>
         public static List<Block> Assignable { get; private set; } = new List<Block>();
 
-        public static void RefreshAssignable(int positions, StandardFamily family, StandardPart part, SoundSource source, MeasurementMethod method, double sourceRoomVolume, double receivingRoomVolume)
+        public static void RefreshAssignable(int positions, StandardFamily family, StandardPart part, SoundSource source, MeasurementMethod method, double sourceRoomVolume, double receivingRoomVolume, Unit unit = Unit.Meters)
         {
             var corner = family.SupportsCorner(part, source, method);
             var descending = Enumerable.Range(1, Math.Max(positions, 0)).Reverse().ToList();
@@ -39,10 +39,10 @@ namespace TordeZo.BuildingAcoustics.Core
 
             list.AddRange(descending.Select(pos => new Block(Group.L2, pos)));
 
-            if (corner && part != StandardPart.Impact && sourceRoomVolume < 24.5)
+            if (corner && part != StandardPart.Impact && Units.ToCubicMeters(unit, sourceRoomVolume) < 24.5)
                 list.AddRange(descending.Select(pos => new Block(Group.C1, pos)));
 
-            if (corner && receivingRoomVolume < 24.5)
+            if (corner && Units.ToCubicMeters(unit, receivingRoomVolume) < 24.5)
             {
                 list.Add(new Block(Group.BC2, 0));
                 list.AddRange(descending.Select(pos => new Block(Group.C2, pos)));

@@ -150,7 +150,7 @@ public class MainViewModel: BindableBase
 			_ = SetProperty(ref _sourceRoomVolume, value);
 			// The assignable blocks depend on both volumes. They are refreshed before
 			// ValidateMeasurementBlock so that list and the existing assignments agree.
-			Blocks.RefreshAssignable(Settings.Positions, StandardFamily, StandardPart, SoundSource, MeasurementMethod, value, ReceivingRoomVolume);
+			Blocks.RefreshAssignable(Settings.Positions, StandardFamily, StandardPart, SoundSource, MeasurementMethod, value, ReceivingRoomVolume, Settings.Unit);
 			ValidateMeasurementBlock();
 			Calculate();
 		}
@@ -167,7 +167,7 @@ public class MainViewModel: BindableBase
 				value = min;
 
 			_ = SetProperty(ref _receivingRoomVolume, value);
-			Blocks.RefreshAssignable(Settings.Positions, StandardFamily, StandardPart, SoundSource, MeasurementMethod, SourceRoomVolume, value);
+			Blocks.RefreshAssignable(Settings.Positions, StandardFamily, StandardPart, SoundSource, MeasurementMethod, SourceRoomVolume, value, Settings.Unit);
 			ValidateMeasurementBlock();
 			Calculate();
 		}
@@ -181,12 +181,12 @@ public class MainViewModel: BindableBase
 	private void ValidateMeasurementBlock()
 	{
 		//C1 - source room corner
-		if( SourceRoomVolume >= 24.5 || !Standards.SupportsCorner(StandardFamily, StandardPart, SoundSource, MeasurementMethod) )
+		if( Units.ToCubicMeters(Settings.Unit, SourceRoomVolume) >= 24.5 || !Standards.SupportsCorner(StandardFamily, StandardPart, SoundSource, MeasurementMethod) )
 			foreach( Measurement m in Measurements.Where(x => x.Block.Group == Group.C1).ToList() )
 				m.Block = Blocks.NonAssigned;
 
 		//C2 - receiving room corner
-		if( ReceivingRoomVolume >= 24.5 || !Standards.SupportsCorner(StandardFamily, StandardPart, SoundSource, MeasurementMethod) )
+		if( Units.ToCubicMeters(Settings.Unit, ReceivingRoomVolume) >= 24.5 || !Standards.SupportsCorner(StandardFamily, StandardPart, SoundSource, MeasurementMethod) )
 			foreach( Measurement m in Measurements.Where(x => x.Block.Group == Group.C2 || x.Block.Group == Group.BC2).ToList() )
 				m.Block = Blocks.NonAssigned;
 
@@ -293,7 +293,7 @@ public class MainViewModel: BindableBase
 		if( Standards.SupportsMeasurementMethod(StandardFamily, standardPart) && MeasurementMethods.IsRoadTraffic(MeasurementMethod) )
 			Settings.Positions = 1;
 
-		Blocks.RefreshAssignable(Settings.Positions, StandardFamily, StandardPart, SoundSource, MeasurementMethod, SourceRoomVolume, ReceivingRoomVolume);
+		Blocks.RefreshAssignable(Settings.Positions, StandardFamily, StandardPart, SoundSource, MeasurementMethod, SourceRoomVolume, ReceivingRoomVolume, Settings.Unit);
 		AreaUnit = $"{Units.GetAbbreviation(Settings.Unit)}²";
 		OnPropertyChanged(nameof(AreaUnit));
 		VolumeUnit = $"{Units.GetAbbreviation(Settings.Unit)}³";
@@ -705,7 +705,7 @@ public class MainViewModel: BindableBase
 			{
 				// Receiving rooms below 24.5 report no uncertainty, matching the corner threshold
 				// used in validation.
-				if( ReceivingRoomVolume < 24.5 )
+				if( Units.ToCubicMeters(Settings.Unit, ReceivingRoomVolume) < 24.5 )
 					return $"{name} = {value} dB";   //no uncertainty
 
 				double uncertainty = Standards.ToUncertaintyCorrectionValue(StandardFamily, StandardPart, group);
@@ -721,7 +721,7 @@ public class MainViewModel: BindableBase
 			if( StandardPart == StandardPart.Airborne || StandardPart == StandardPart.Facade )
 			{
 				//special case of small receiving room volume: just value without uncertainty
-				if( ReceivingRoomVolume < 24.5 )
+				if( Units.ToCubicMeters(Settings.Unit, ReceivingRoomVolume) < 24.5 )
 					return $"{name} = {value} dB";
 			}
 
@@ -872,7 +872,7 @@ public class MainViewModel: BindableBase
 		if( Standards.SupportsMeasurementMethod(StandardFamily, standardPart) && MeasurementMethods.IsRoadTraffic(MeasurementMethod) )
 			Settings.Positions = 1;
 
-		Blocks.RefreshAssignable(Settings.Positions, StandardFamily, StandardPart, SoundSource, MeasurementMethod, SourceRoomVolume, ReceivingRoomVolume);
+		Blocks.RefreshAssignable(Settings.Positions, StandardFamily, StandardPart, SoundSource, MeasurementMethod, SourceRoomVolume, ReceivingRoomVolume, Settings.Unit);
 		AreaUnit = $"{Units.GetAbbreviation(Settings.Unit)}²";
 		OnPropertyChanged(nameof(AreaUnit));
 		VolumeUnit = $"{Units.GetAbbreviation(Settings.Unit)}³";

@@ -530,11 +530,12 @@ namespace TordeZo.BuildingAcoustics.Core
 
             while ((line = sr.ReadLine()) != null && line.Trim() != string.Empty)
             {
-                // Only rows containing "av" are imported. Other rows are skipped.
-                if (!line.Contains("av"))
+                var values = line.Split(SEPARATOR).Select(x => x.Trim()).ToList();
+                // Only average rows, marked "av" in the position column, are imported. Other rows
+                // are skipped.
+                if (values[2] != "av")
                     continue;
 
-                var values = line.Split(SEPARATOR).Select(x => x.Trim()).ToList();
                 var description = values[1];
 
                 var cnvrtd = new double[21];

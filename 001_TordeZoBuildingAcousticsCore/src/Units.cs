@@ -16,5 +16,14 @@ namespace TordeZo.BuildingAcoustics.Core
                 _ => throw new ArgumentOutOfRangeException(nameof(unit), unit, null)
             };
         }
+
+        /// <summary>
+        /// A volume given in the unit as m³, the unit of the 24.5 m³ small-room limit. Feet are
+        /// turned into SI as PartitionFactory does.
+        /// </summary>
+        public static double ToCubicMeters(Unit unit, double volume)
+        {
+            return unit == Unit.Feet ? volume * Math.Pow(0.3048, 3) : volume;
+        }
     }
 }

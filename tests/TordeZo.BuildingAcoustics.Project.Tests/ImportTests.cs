@@ -35,6 +35,14 @@ public class ImportTests
 	}
 
 	[Fact]
+	public void OnlyTheAverageRowOfAnRtReportIsImportedWhateverItsComment()
+	{
+		var list = Parse(Xl3Rt, edit: t => t.Replace("\tReceiving\t", "\tLavatory\t"));
+
+		Assert.Equal(0.85, list.Single().Data[0], 6);
+	}
+
+	[Fact]
 	public void SoundInsulationPropertiesAreReadWhenTheChecksumMatches()
 	{
 		var p = Parser.PreParseXl3Si(new StringReader(Text(Xl3Si)));

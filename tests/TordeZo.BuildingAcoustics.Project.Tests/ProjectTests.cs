@@ -54,17 +54,25 @@ public class ProjectTests
 		Assert.Equal(Group.NA, octave.Block.Group);
 	}
 
-	[Fact]
-	public void ALargerReceivingRoomSendsCornerBlocksBack()
+	[Theory]
+	// The corner limit is 24.5 m³: 700 ft³ are 19.8 m³, 1000 ft³ are 28.3 m³.
+	[InlineData(Unit.Meters, 20, 30)]
+	[InlineData(Unit.Feet, 700, 1000)]
+	public void ALargerReceivingRoomSendsCornerBlocksBack(Unit unit, double small, double large)
 	{
-		var project = New(receivingRoomVolume: 20);
+		var project = New(receivingRoomVolume: small, unit: unit);
 		var l2 = Import(project, Xl2Append);
 		project.AssignBlocks(l2.Take(1).ToList(), new Block(Group.C2, 1));
+		project.AddMeasurement(Parse(Xl2Rta, mapping: project.Settings.Mapping, name: "C2-2_SLM_RTA_3rd_Report.txt").Single());
+		var named = project.Measurements.Single(m => m.Name.StartsWith("C2-2"));
+		project.ReceivingRoomVolume = small;
 		Assert.Equal(Group.C2, l2[0].Block.Group);
+		Assert.Equal("C2 - 2", named.BlockName);
 
-		project.ReceivingRoomVolume = 30;
+		project.ReceivingRoomVolume = large;
 
 		Assert.Same(Blocks.NonAssigned, l2[0].Block);
+		Assert.Same(Blocks.NonAssigned, named.Block);
 	}
 
 	[Theory]

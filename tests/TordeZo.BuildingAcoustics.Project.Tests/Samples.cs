@@ -46,9 +46,10 @@ internal static class Samples
 		return settings;
 	}
 
-	public static MainViewModel New(StandardFamily family = StandardFamily.Iso16283, StandardPart part = StandardPart.Airborne, SoundSource source = SoundSource.TappingMachine, TestArrangement arrangement = TestArrangement.FullSizeTestOpening, int positions = 2, double receivingRoomVolume = 50)
+	public static MainViewModel New(StandardFamily family = StandardFamily.Iso16283, StandardPart part = StandardPart.Airborne, SoundSource source = SoundSource.TappingMachine, TestArrangement arrangement = TestArrangement.FullSizeTestOpening, int positions = 2, double receivingRoomVolume = 50, Unit unit = Unit.Meters)
 	{
 		var settings = Settings(family, part, source, arrangement, positions);
+		settings.Unit = unit;
 		var project = new MainViewModel { MicrophoneCorrectionList = MicCorrections };
 		project.New(family, part, source, arrangement, MeasurementMethod.ElementLoudspeaker, settings);
 		project.ReceivingRoomVolume = receivingRoomVolume;

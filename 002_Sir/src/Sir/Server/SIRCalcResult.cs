@@ -131,7 +131,7 @@ namespace Sir.Server
                 {
                     (BitConverter.GetBytes(Single.IsNaN(ShiftedReference[k]) ? -0.0F : ShiftedReference[k])).CopyTo(buffer, offset); offset += sizeof(float);
                 }
-                (BitConverter.GetBytes(Rating)).CopyTo(buffer, offset); offset += sizeof(float);
+                (BitConverter.GetBytes(Single.IsNaN(Rating) ? -0.0F : Rating)).CopyTo(buffer, offset); offset += sizeof(float);
                 for (int k = 0; k < 8; k++)
                 {//Save current SpectrumAdaptationTerms
                     (BitConverter.GetBytes(Single.IsNaN(SpectrumAdaptionTermsValues[k]) ? 0 : SpectrumAdaptionTermsValues[k])).CopyTo(buffer, offset); offset += sizeof(int);
