@@ -18,7 +18,7 @@ namespace TordeZo.BuildingAcoustics.Core
         }
 
         /// <summary>
-        /// A volume given in the unit as m³, the unit of the 24.5 m³ small-room limit. Feet are
+        /// A volume given in the unit, in m³: the unit of the 24.5 m³ small-room limit. Feet are
         /// turned into SI as PartitionFactory does.
         /// </summary>
         public static double ToCubicMeters(Unit unit, double volume)

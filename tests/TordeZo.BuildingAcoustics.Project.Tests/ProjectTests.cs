@@ -65,6 +65,7 @@ public class ProjectTests
 		project.AssignBlocks(l2.Take(1).ToList(), new Block(Group.C2, 1));
 		project.AddMeasurement(Parse(Xl2Rta, mapping: project.Settings.Mapping, name: "C2-2_SLM_RTA_3rd_Report.txt").Single());
 		var named = project.Measurements.Single(m => m.Name.StartsWith("C2-2"));
+		// Setting the volume runs the block validation again.
 		project.ReceivingRoomVolume = small;
 		Assert.Equal(Group.C2, l2[0].Block.Group);
 		Assert.Equal("C2 - 2", named.BlockName);
