@@ -13,7 +13,7 @@ import json, os, re, socket, struct, sys, time
 
 SERVER_SOCKET = "/sockets_priv/FromMFCorePostProcToDotNetServer"
 CLIENT_SOCKET = "/sockets_priv/FromDotNetServerToMFCorePostProc"
-ENUMS_CS = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "002_Sir", "src", "Sir",
+ENUMS_CS = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "Sir.Server", "src", "Sir",
                         "Server", "GeneratedCode", "Enums.cs")
 CLIENT_ID = 1
 
