@@ -5,7 +5,6 @@ using Sir.Server.GeneratedCode;
 using Sir.Server.GeneratedCode.Enums;
 using static Sir.Server.GeneratedCode.Structs;
 using BA = TordeZo.BuildingAcoustics.Core;
-using SOOPC = TordeZo.BuildingAcoustics.Core.OnBoard;
 
 namespace Sir.Server
 {

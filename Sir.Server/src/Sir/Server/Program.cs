@@ -5,7 +5,6 @@ using Sir.Server.GeneratedCode;
 using Sir.Server.GeneratedCode.Enums;
 using static Sir.Server.GeneratedCode.Structs;
 using BA = TordeZo.BuildingAcoustics.Core;
-using SOOPC = TordeZo.BuildingAcoustics.Core.OnBoard;
 using System.Text;
 
 namespace Sir.Server;
@@ -103,8 +102,7 @@ class Program
             // sequence. A send failure here is logged and the loop still starts, because the core
             // can query later with CORE_IS_STARTED.
             udpClient = new(clientSocket);
-            byte[] receive = BuildResponseMessage(true, CParams.Enum.DOTNETSVR_IS_STARTED, BitConverter.GetBytes(0U));
-            await udpServer.SendToAsync(receive, SocketFlags.None, udpClient);
+            await udpServer.SendToAsync(BuildResponseMessage(true, CParams.Enum.DOTNETSVR_IS_STARTED, BitConverter.GetBytes(0U)), SocketFlags.None, udpClient);
         } catch (SocketException ex)
         {
             Console.WriteLine();
@@ -205,7 +203,7 @@ class Program
     {
         int _clientId = BitConverter.ToInt32(buffer, 0);
         bool _forceMessage = BitConverter.ToBoolean(buffer, 4);
-        CParams.Enum _messagePID = (CParams.Enum)Enum.ToObject(typeof(CParams.Enum), BitConverter.ToInt32(buffer, 8));
+        CParams.Enum _messagePID = (CParams.Enum)BitConverter.ToInt32(buffer, 8);
         byte[] _messagepayload = buffer.Skip(12).Take(bufferlength-12).ToArray();
         return new Message(_clientId, _forceMessage, _messagePID, _messagepayload);
     }
@@ -340,7 +338,7 @@ class Program
     /// </summary>
     private static byte[] GetServerStatusString()
     {
-        var shortStatus = ServerStatusString.Substring(0, Math.Min(116, ServerStatusString.Length));
+        var shortStatus = ServerStatusString.Substring(0, Math.Min(CString.Size, ServerStatusString.Length));
         var msg = Encoding.UTF8.GetBytes(shortStatus);
         var resp = new CString._SData();
         msg.CopyTo(resp.String);
@@ -555,7 +553,7 @@ class Program
     {
         // A limit of 500 characters for the long-string block; multi-byte UTF-8 text can still
         // overflow the buffer and throw.
-        var shortStatus = SIRStatusString.Substring(0, Math.Min(500, SIRStatusString.Length));
+        var shortStatus = SIRStatusString.Substring(0, Math.Min(CLongString.Size, SIRStatusString.Length));
         var msg = Encoding.UTF8.GetBytes(shortStatus);
         var resp = new CLongString._SData();
         msg.CopyTo(resp.String);
@@ -582,8 +580,7 @@ class Program
     /// </summary>
     internal static byte[] BuildResponseMessage(bool force, CParams.Enum messagePID, byte[] msgPayload)
     {
-        int size = 3 * sizeof(int);
-        byte[] msgHeader = new byte[size];
+        byte[] msgHeader = new byte[3 * sizeof(int)];
         BitConverter.GetBytes(CLIENT_ID).CopyTo(msgHeader, 0);
         BitConverter.GetBytes(force).CopyTo(msgHeader, 1*sizeof(int));
         BitConverter.GetBytes((int)messagePID).CopyTo(msgHeader, 2*sizeof(int));

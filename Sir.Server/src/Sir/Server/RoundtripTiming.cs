@@ -78,9 +78,7 @@ namespace Sir.Server
         {
             // Stamps taken here come from the server's clock. Values handed in through the Int64
             // parameters come from the caller, so differences between the two kinds mix clocks.
-            DateTimeOffset dtOffset = DateTimeOffset.UtcNow;
-            Int64 unixTime = dtOffset.ToUnixTimeMilliseconds();
-            return unixTime;
+            return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
         // Set data
         public void SetRoundtripTimingQueryCount(Int32 qc)

@@ -144,9 +144,9 @@ namespace Sir.Server
 
             { Group.RPrime45Degree, /* 24 */ CSiTopMenuSelect.Enum.ELM_R_PR_45 },
 
-            { Group.R,          /* 10 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.DnCommae,   /* 11 */ CSiTopMenuSelect.Enum.SETTINGS },
-            { Group.Ln,         /* 14 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.R,          /* 28 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.DnCommae,   /* 27 */ CSiTopMenuSelect.Enum.SETTINGS },
+            { Group.Ln,         /* 29 */ CSiTopMenuSelect.Enum.SETTINGS },
 
             { Group.NR,         /* 15 */ CSiTopMenuSelect.Enum.ASTM_NR },
             { Group.NNR,        /* 16 */ CSiTopMenuSelect.Enum.ASTM_NNR },
@@ -204,9 +204,9 @@ namespace Sir.Server
 { Group.D45DegreeCommanT, /* 46 */ CSiTopMenuSelect.Enum.ELM_D },
 { Group.RPrime45Degree, /* 24 */ CSiTopMenuSelect.Enum.ELM_R_PR_45 },
 
-{ Group.R,          /* 10 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.DnCommae,   /* 11 */ CSiTopMenuSelect.Enum.SETTINGS },
-{ Group.Ln,         /* 14 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.R,          /* 28 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.DnCommae,   /* 27 */ CSiTopMenuSelect.Enum.SETTINGS },
+{ Group.Ln,         /* 29 */ CSiTopMenuSelect.Enum.SETTINGS },
 
 { Group.NR,         /* 15 */ CSiTopMenuSelect.Enum.ASTM_NR },
 { Group.NNR,        /* 16 */ CSiTopMenuSelect.Enum.ASTM_NNR },
@@ -257,11 +257,11 @@ namespace Sir.Server
             Dictionary<Group, double[]> shiftedReference, 
             Dictionary<Group, double> rating,
             Dictionary<Group, StringValue[]> adaption_terms,
-            bool isDocERubberBallImpact)
+            bool useRubberBallMap)
         {
             // The rubber-ball map differs from the standard one only for Group.LPrimen and
             // Group.LPrimenT, which go to the RB_L_PR_FMAX entries instead of the TM_L_PR entries.
-            var MapGroupToSiTopMenuSelect_ = isDocERubberBallImpact ? MapGroupToSiTopMenuSelect_RubberBall : MapGroupToSiTopMenuSelect;
+            var MapGroupToSiTopMenuSelect_ = useRubberBallMap ? MapGroupToSiTopMenuSelect_RubberBall : MapGroupToSiTopMenuSelect;
 
             try
             {

@@ -65,7 +65,7 @@ namespace TordeZo.BuildingAcoustics.Core.OnBoard
             _soundSource = !string.IsNullOrEmpty(soundSource) ? (SoundSource)Enum.Parse(typeof(SoundSource), soundSource) : SoundSource.TappingMachine;
             _testArrangement = !string.IsNullOrEmpty(testArrangement) ? (TestArrangement)Enum.Parse(typeof(TestArrangement), testArrangement) : TestArrangement.FullSizeTestOpening;
 
-            _receivingRoomVolume = (double)receivingRoomVolume;
+            _receivingRoomVolume = receivingRoomVolume;
             // For ASTM facade the measurement method is always ElementLoudspeaker, because the same
             // string is read as the ASTM method below.
             _measurementMethod = !isAstmFacade && !string.IsNullOrEmpty(measurementMethod) ? (MeasurementMethod)Enum.Parse(typeof(MeasurementMethod), measurementMethod) : MeasurementMethod.ElementLoudspeaker;
@@ -77,10 +77,10 @@ namespace TordeZo.BuildingAcoustics.Core.OnBoard
             }
             else
             {
-                _sourceRoomVolume = (double)sourceRoomVolume;
+                _sourceRoomVolume = sourceRoomVolume;
             }
 
-            _areaOfCommonPartition = (double)areaOfCommonPartition;
+            _areaOfCommonPartition = areaOfCommonPartition;
 
             _mapping = Mapping.CreateDefault();
             _projectSettings = new ProjectSettings
@@ -102,11 +102,11 @@ namespace TordeZo.BuildingAcoustics.Core.OnBoard
         /// Each entry pairs a block with its band levels. The results only become available after
         /// this call.
         /// </summary>
-        public void Calculate(List<(Block, float[])> measDict)
+        public void Calculate(List<(Block, float[])> measList)
         {
             var measurements = new List<Measurement>();
 
-            foreach (var measPair in measDict)
+            foreach (var measPair in measList)
             {
                 var measData = new double[measPair.Item2.Length];
 
@@ -116,9 +116,7 @@ namespace TordeZo.BuildingAcoustics.Core.OnBoard
                     measData[t] = measPair.Item2[t] == -0f ? double.NaN : measPair.Item2[t];
                 }
 
-                var measurement = new Measurement("", _mapping, measPair.Item1, measData, "");
-
-                measurements.Add(measurement);
+                measurements.Add(new Measurement("", _mapping, measPair.Item1, measData, ""));
             }
 
             _partition = PartitionFactory.CreatePartition(_standardFamily, _standardPart, _soundSource, _testArrangement, _measurementMethod, measurements, _projectSettings, _receivingRoomVolume, _sourceRoomVolume, _areaOfCommonPartition, _angleOfIncidence);
@@ -171,7 +169,7 @@ namespace TordeZo.BuildingAcoustics.Core.OnBoard
 
         private string RemoveCornerFromWarningMessage(string warningMessage)
         {
-            var cornerNames = new List<string>();
+            var missingBlockNames = new List<string>();
 
             foreach (var block in Blocks.Assignable)
             {
@@ -180,12 +178,12 @@ namespace TordeZo.BuildingAcoustics.Core.OnBoard
                 if (warningMessage.Replace(" ", string.Empty).Contains(block.ToFilePrefix(_mapping)) &&
                     block.Group != Group.C1 && block.Group != Group.C2)
                 {
-                    cornerNames.Add(block.GetName(_mapping));
+                    missingBlockNames.Add(block.GetName(_mapping));
                 }
             }
-            if (cornerNames.Any())
+            if (missingBlockNames.Any())
             {
-                return string.Format(Properties.Resources.Error_MissingBlock, string.Join(", ", cornerNames));
+                return string.Format(Properties.Resources.Error_MissingBlock, string.Join(", ", missingBlockNames));
             }
 
             return string.Empty;
