@@ -508,7 +508,7 @@ namespace TordeZo.BuildingAcoustics.Core
                     }
                     else
                     {
-                        AirborneRemoteDevices = s.RemoteDevices?.Select(x => new RemoteDevice { DeviceSN = x.DeviceSN, Room = x.Room }).ToList(); ;
+                        AirborneRemoteDevices = s.RemoteDevices?.Select(x => new RemoteDevice { DeviceSN = x.DeviceSN, Room = x.Room }).ToList();
                     }
                     break;
 
@@ -522,7 +522,7 @@ namespace TordeZo.BuildingAcoustics.Core
                             // The rubber-ball list is used only when the standard supports a
                             // rubber ball for this part and the source is a rubber ball. Otherwise
                             // the tapping-machine list is used.
-                            if (Standards.SupportsRubberBall((StandardFamily)family, (StandardPart)part) && source == SoundSource.RubberBall)
+                            if (Standards.SupportsRubberBall(family, part) && source == SoundSource.RubberBall)
                             {
                                 ImpactRubberBall10140ResultEnabledList = currentList;
                             }
@@ -535,7 +535,7 @@ namespace TordeZo.BuildingAcoustics.Core
                             ImpactBB93ResultEnabledList = currentList;
                             break;
                         default:
-                            if (Standards.SupportsRubberBall((StandardFamily)family, (StandardPart)part) && source == SoundSource.RubberBall)
+                            if (Standards.SupportsRubberBall(family, part) && source == SoundSource.RubberBall)
                             {
                                 ImpactRubberBallResultEnabledList = currentList;
                             }
@@ -598,7 +598,7 @@ namespace TordeZo.BuildingAcoustics.Core
                             {
                                 FacadeSia2020ResultEnabledList = currentList;
                             }
-                            else if (Standards.SupportsMeasurementMethod((StandardFamily)family, (StandardPart)part) && MeasurementMethods.IsElement(measurementMethod))
+                            else if (Standards.SupportsMeasurementMethod(family, part) && MeasurementMethods.IsElement(measurementMethod))
                             {
                                 FacadeResultEnabledList = currentList;
                             }
@@ -621,7 +621,7 @@ namespace TordeZo.BuildingAcoustics.Core
                     }
                     else
                     {
-                        AirborneRemoteDevices = s.RemoteDevices?.Select(x => new RemoteDevice { DeviceSN = x.DeviceSN, Room = x.Room }).ToList(); ;
+                        AirborneRemoteDevices = s.RemoteDevices?.Select(x => new RemoteDevice { DeviceSN = x.DeviceSN, Room = x.Room }).ToList();
                     }
                     break;
             }
@@ -718,7 +718,7 @@ namespace TordeZo.BuildingAcoustics.Core
                             list = AstmImpactResultEnabledList;
                             break;
                         case StandardFamily.Iso10140:
-                            if (Standards.SupportsRubberBall((StandardFamily)family, (StandardPart)part) && source == SoundSource.RubberBall)
+                            if (Standards.SupportsRubberBall(family, part) && source == SoundSource.RubberBall)
                             {
                                 list = ImpactRubberBall10140ResultEnabledList;
                             }
@@ -731,7 +731,7 @@ namespace TordeZo.BuildingAcoustics.Core
                             list = ImpactBB93ResultEnabledList;
                             break;
                         default:
-                            if (Standards.SupportsRubberBall((StandardFamily)family, (StandardPart)part) && source == SoundSource.RubberBall)
+                            if (Standards.SupportsRubberBall(family, part) && source == SoundSource.RubberBall)
                             {
                                 list = ImpactRubberBallResultEnabledList;
                             }
@@ -775,7 +775,7 @@ namespace TordeZo.BuildingAcoustics.Core
                             {
                                 list = FacadeSia2020ResultEnabledList;
                             }
-                            else if (Standards.SupportsMeasurementMethod((StandardFamily)family, (StandardPart)part) && MeasurementMethods.IsElement(measurementMethod))
+                            else if (Standards.SupportsMeasurementMethod(family, part) && MeasurementMethods.IsElement(measurementMethod))
                             {
                                 list = FacadeResultEnabledList;
                             }

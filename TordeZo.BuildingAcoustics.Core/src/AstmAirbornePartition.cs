@@ -159,7 +159,7 @@ namespace TordeZo.BuildingAcoustics.Core
         {
             return r switch
             {
-                Group.NNR => Dnt(d, AvgT2, 0.5),
+                Group.NNR => Dnt(d, AvgT2, ReferenceReverberationTimeDefault),
                 Group.ATL => RPrime(d, Eas, AreaOfCommonPartition),
                 Group.AOITL => Aoitl(d, Eas, AreaOfCommonPartition, AngleOfIncidence),
                 Group.NR => D(d),

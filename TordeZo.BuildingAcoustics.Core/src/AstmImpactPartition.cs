@@ -28,7 +28,7 @@ namespace TordeZo.BuildingAcoustics.Core
                 L2.AddRange(EnabledMeasurements(Group.L2, position));
             }
             AvgL2 = Aggregate(L2);
-            // Sound at or below the background gives -1, and only indices up to 21 are corrected.
+            // Levels are not rounded before the subtraction (digits -1), and bands below index 21 can be flagged.
             BgCorrAvgL2 = BackgroundCorrection(AvgL2, AvgB2, digits: -1, maxFrequencyIndex: 21, UseBigArea);
             // Eas is rounded to three significant figures here, replacing the unrounded value set
             // by the base class.
@@ -134,8 +134,8 @@ namespace TordeZo.BuildingAcoustics.Core
             return r switch
             {
                 Group.ISPL => d,
-                Group.ANISPL => LPrimen(d, Eas, 10),
-                Group.RTNISPL => LPriment(d, AvgT2, 0.5),
+                Group.ANISPL => LPrimen(d, Eas, ReferenceArea),
+                Group.RTNISPL => LPriment(d, AvgT2, ReferenceReverberationTimeDefault),
                 _ => throw new ArgumentException("Group")
             };
         }

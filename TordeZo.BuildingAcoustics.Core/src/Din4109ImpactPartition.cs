@@ -105,16 +105,16 @@ namespace TordeZo.BuildingAcoustics.Core
                 // rating of 50 gives 67 − 15 − 50 = 2.
                 const int C1Threshold = 15;
                 RatingCorrections[r] = new StringValue[RatingCorrection.ImpactDefinitions.Count];
-                foreach (var match in RatingCorrection.ImpactDefinitions)
+                foreach (var definition in RatingCorrection.ImpactDefinitions)
                 {
                     double sum = 0.0;
-                    for (int i = match.FromIndex; i <= match.ToIndex; ++i)
+                    for (int i = definition.FromIndex; i <= definition.ToIndex; ++i)
                     {
                         sum += Partition.Pow10Div10(Partition.Round(Result[r][i]));
                     }
 
                     var level = Partition.Round(Partition.TenLog10(sum), 0) - C1Threshold - Rating[r];
-                    RatingCorrections[r][match.Id] = new StringValue(match.Text, match.Subscript, Partition.Round(level, 0));
+                    RatingCorrections[r][definition.Id] = new StringValue(definition.Text, definition.Subscript, Partition.Round(level, 0));
                 }
             }
 

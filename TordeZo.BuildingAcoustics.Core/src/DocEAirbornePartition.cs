@@ -45,14 +45,14 @@ namespace TordeZo.BuildingAcoustics.Core
                 L2[pos] = EnabledMeasurements(Group.L2, pos);
             }
 
-            // The sign passed to the background correction depends on the standard family; its
-            // meaning is defined there.
-            var other = _standardFamily == StandardFamily.DocE ? 1 : -1;
+            // The rounding digits passed to the background correction depend on the standard family;
+            // -1 means no rounding.
+            var digits = _standardFamily == StandardFamily.DocE ? 1 : -1;
             foreach (int pos in Positions)
             {
                 AvgL1[pos] = Partition.Aggregate(L1[pos]);
                 AvgL2[pos] = Partition.Aggregate(L2[pos]);
-                AvgL2B[pos] = BackgroundCorrection(AvgL2[pos], AvgB2, other);
+                AvgL2B[pos] = BackgroundCorrection(AvgL2[pos], AvgB2, digits);
                 // Each position's level difference uses the background-corrected receiving level.
                 Diff[pos] = Partition.Difference(AvgL1[pos], AvgL2B[pos]);
             }
@@ -87,8 +87,7 @@ namespace TordeZo.BuildingAcoustics.Core
             // flatness check
             if (_standardPart == StandardPart.Airborne && !CheckFlatness(6))
             {
-                string message = string.Format(Properties.Resources.Warning_FlatnessCheckFailed, 6.0);
-                AddWarning(message);
+                AddWarning(string.Format(Properties.Resources.Warning_FlatnessCheckFailed, 6.0));
             }
 
             // calculate reference values
@@ -111,23 +110,23 @@ namespace TordeZo.BuildingAcoustics.Core
                 Result[r] = ltot;
 
                 var uncertainties = Settings.Uncertainty ? 0.1 : 1.0;
-                // The airborne shift allows a total deficiency of 10 under the reference contour.
-                const double allowedDeficiencies = 10.0;
-                var shift = Partition.AirborneCalculateShift(Result[r], 0.0, allowedDeficiencies, uncertainties, Const.AirborneReferenceContour);
+                // The contour is raised in 10 dB steps before it steps back down.
+                const double increment = 10.0;
+                var shift = Partition.AirborneCalculateShift(Result[r], 0.0, increment, uncertainties, Const.AirborneReferenceContour);
                 ShiftedReference[r] = Partition.Add(Const.AirborneReferenceContour, shift);
                 Rating[r] = Partition.Round(Const.AirborneReferenceContour[10] + shift);
 
                 RatingCorrections[r] = new StringValue[RatingCorrection.AirborneDefinitions.Count];
-                foreach (var match in RatingCorrection.AirborneDefinitions)
+                foreach (var definition in RatingCorrection.AirborneDefinitions)
                 {
                     double sum = 0.0;
-                    for (int i = match.FromIndex; i <= match.ToIndex; ++i)
+                    for (int i = definition.FromIndex; i <= definition.ToIndex; ++i)
                     {
-                        sum += Partition.Pow10Div10(match.Spectrum[i] - Partition.Round(Result[r][i]));
+                        sum += Partition.Pow10Div10(definition.Spectrum[i] - Partition.Round(Result[r][i]));
                     }
                     // The correction is the negated rating minus the energy sum of the adaptation
                     // spectrum minus the rounded result, rounded to whole decibels.
-                    RatingCorrections[r][match.Id] = new StringValue(match.Text, match.Subscript, Partition.Round(-Rating[r] - Partition.TenLog10(sum), 0));
+                    RatingCorrections[r][definition.Id] = new StringValue(definition.Text, definition.Subscript, Partition.Round(-Rating[r] - Partition.TenLog10(sum), 0));
                 }
             }
 
@@ -266,8 +265,8 @@ namespace TordeZo.BuildingAcoustics.Core
         {
             return r switch
             {
-                Group.DnT or Group.DlsComma2mCommanT => Partition.Dnt(d, AvgT2, 0.5),
-                Group.Dn or Group.DlsComma2mComman => Partition.Dn(d, Eas, 10.0),
+                Group.DnT or Group.DlsComma2mCommanT => Partition.Dnt(d, AvgT2, ReferenceReverberationTimeDefault),
+                Group.Dn or Group.DlsComma2mComman => Partition.Dn(d, Eas, ReferenceArea),
                 Group.RPrime => Partition.RPrime(d, Eas, AreaOfCommonPartition),
                 Group.RPrime45Degree => Partition.RPrime45Degree(d, Eas, AreaOfCommonPartition),
                 Group.D or Group.DlsComma2m => Partition.D(d),

@@ -57,8 +57,7 @@ internal class Iso140AirbornePartition : Iso140ImpactPartition
             _ => Blocks.ReferenceDnCommaeCommaF
         };
 
-        // A reduced-size technical element raises the flanking margin to 10, which replaces the
-        // value in force before this line.
+        // A reduced-size technical element lowers the flanking margin from 15 to 10.
         if (_testArrangement == TestArrangement.ReducedSizeTechnicalElement)
             FlankingBigArea = 10;
         var l = EnabledMeasurements(ReferenceBlock.Group);
@@ -108,26 +107,26 @@ internal class Iso140AirbornePartition : Iso140ImpactPartition
             var group2 = IfFlankingChangeGroupAndCorrectResult(group);
             // A step of 0.1 dB is used when uncertainty is enabled; otherwise the reference
             // contour moves in whole dB.
-            var v = Settings.Uncertainty ? 0.1 : 1;
-            var deltaL = AirborneCalculateShift(Result[group2], 0, 10, v, Const.AirborneReferenceContour);
-            ShiftedReference[group2] = Add(Const.AirborneReferenceContour, deltaL);
+            var step = Settings.Uncertainty ? 0.1 : 1;
+            var shift = AirborneCalculateShift(Result[group2], 0, 10, step, Const.AirborneReferenceContour);
+            ShiftedReference[group2] = Add(Const.AirborneReferenceContour, shift);
             // Index 10 of the reference contour gives the single-number rating, e.g. contour value
             // 52 plus shift -3 gives 49.0.
-            Rating[group2] = Round(Const.AirborneReferenceContour[10] + deltaL, 1);
+            Rating[group2] = Round(Const.AirborneReferenceContour[10] + shift, 1);
             RatingCorrections[group2] = new StringValue[RatingCorrection.AirborneDefinitions.Count];
 
             foreach (var definition in RatingCorrection.AirborneDefinitions)
             {
-                double arg = 0;
+                double sum = 0;
                 for (var i = definition.FromIndex; i <= definition.ToIndex; i++)
                 {
                     // Each band is rounded to 0.1 dB before it goes into the energy sum, so the
                     // adaptation terms are built from the displayed values.
-                    arg += Pow10Div10(definition.Spectrum[i] - Round(Result[group2][i], 1));
+                    sum += Pow10Div10(definition.Spectrum[i] - Round(Result[group2][i], 1));
                 }
 
                 RatingCorrections[group2][definition.Id] = new StringValue(definition.Text, definition.Subscript,
-                    Round(-Rating[group2] - TenLog10(arg, 1), 0));
+                    Round(-Rating[group2] - TenLog10(sum, 1), 0));
             }
         }
         GetCalculationsFromPartition();
@@ -234,8 +233,6 @@ internal class Iso140AirbornePartition : Iso140ImpactPartition
     {
         if (ResultAfterFlankingCorrection is null)
             return;
-        // The reference child is added even when Reference is null, because the small-element path
-        // sets the after-flanking result without needing a reference.
         if (ResultBeforeFlankingCorrection is not null)
             ResultAfterFlankingCorrection.Children.Add(ResultBeforeFlankingCorrection);
         ResultAfterFlankingCorrection.Children.Add(new Calculation(CalculationType.Reference, ReferenceBlock,
@@ -270,12 +267,12 @@ internal class Iso140AirbornePartition : Iso140ImpactPartition
             case Group.DnT:
             case Group.DlsComma2mCommanT:
                 // Standardised to a reference reverberation time of 0.5 s.
-                return Dnt(d, AvgT2, 0.5);
+                return Dnt(d, AvgT2, ReferenceReverberationTimeDefault);
             case Group.Dn:
             case Group.DlsComma2mComman:
             case Group.DnCommae:
                 // Normalised to a reference absorption area of 10 m².
-                return Dn(d, Eas, 10);
+                return Dn(d, Eas, ReferenceArea);
             case Group.RPrime:
             case Group.R:
                 return RPrime(d, Eas, AreaOfCommonPartition);

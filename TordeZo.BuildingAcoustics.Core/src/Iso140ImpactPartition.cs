@@ -66,7 +66,7 @@ internal class Iso140ImpactPartition : B2T2Partition
             AddWarning(Resources.Warning_MissingRefL);
         }
 
-        var arg = Settings.Uncertainty ? 0.1 : 1;
+        var step = Settings.Uncertainty ? 0.1 : 1;
         foreach (var group in ResultGroups)
         {
             if (group == Group.DeltaL)
@@ -80,21 +80,21 @@ internal class Iso140ImpactPartition : B2T2Partition
                 // The improvement is applied to the reference floor before rating, so the rating
                 // here belongs to the reference floor with the covering.
                 var refCon = Difference(Const.ReferenceFloorISO717, intermediateResult);
-                var deltaL = ImpactCalculateShift(refCon, 0, arg, arg, Const.ImpactReferenceContour);
-                var roundedRating = Round(Const.ImpactReferenceContour[10] + deltaL, 1);
+                var shift = ImpactCalculateShift(refCon, 0, step, step, Const.ImpactReferenceContour);
+                var roundedRating = Round(Const.ImpactReferenceContour[10] + shift, 1);
                 // ΔL is the reference-floor rating (77.6 with uncertainty, else 78) minus the
                 // rated floor with covering; e.g. 78 - 60 = 18.
                 Rating[group] = (Settings.Uncertainty ? 77.6 : 78) - roundedRating;
                 RatingCorrections[group] = new StringValue[RatingCorrection.ImpactDefinitionsDeltaL.Count];
                 var definition = RatingCorrection.ImpactDefinitionsDeltaL[0];
-                double arg2 = 0;
+                double sum = 0;
                 for (var i = definition.FromIndex; i <= definition.ToIndex; i++)
                 {
-                    arg2 += Pow10Div10(Round(refCon[i], 1));
+                    sum += Pow10Div10(Round(refCon[i], 1));
                 }
                 // The unweighted sum minus 15 minus the rating gives the spectrum term of the
                 // covered reference floor; both terms below come from it.
-                var element = Round(TenLog10(arg2, 1), 0) - 15 - roundedRating;
+                var element = Round(TenLog10(sum, 1), 0) - 15 - roundedRating;
                 RatingCorrections[group][definition.Id] = new StringValue(definition.Text,
                     definition.Subscript,
                     Round((Settings.Uncertainty ? -10.3 : -11) - element, 0));
@@ -109,22 +109,22 @@ internal class Iso140ImpactPartition : B2T2Partition
                 if (r is null)
                     continue;
                 Result[group] = r;
-                var deltaL = ImpactCalculateShift(Result[group], 0, arg, arg, Const.ImpactReferenceContour);
-                ShiftedReference[group] = Add(Const.ImpactReferenceContour, deltaL);
-                Rating[group] = Round(Const.ImpactReferenceContour[10] + deltaL, 1);
+                var shift = ImpactCalculateShift(Result[group], 0, step, step, Const.ImpactReferenceContour);
+                ShiftedReference[group] = Add(Const.ImpactReferenceContour, shift);
+                Rating[group] = Round(Const.ImpactReferenceContour[10] + shift, 1);
                 RatingCorrections[group] = new StringValue[RatingCorrection.ImpactDefinitions.Count];
 
                 foreach (var definition in RatingCorrection.ImpactDefinitions)
                 {
-                    double arg2 = 0;
+                    double sum = 0;
                     for (var i = definition.FromIndex; i <= definition.ToIndex; i++)
                     {
-                        arg2 += Pow10Div10(Round(Result[group][i], 1));
+                        sum += Pow10Div10(Round(Result[group][i], 1));
                     }
 
                     // C_I-type term: the energy sum of the rounded bands, minus 15, minus the
                     // rating, e.g. 66 - 15 - 50 = 1.
-                    var element = Round(TenLog10(arg2, 1), 0) - 15 - Rating[group];
+                    var element = Round(TenLog10(sum, 1), 0) - 15 - Rating[group];
                     RatingCorrections[group][definition.Id] = new StringValue(definition.Text,
                         definition.Subscript,
                         Round(element, 0));
@@ -211,10 +211,10 @@ internal class Iso140ImpactPartition : B2T2Partition
         switch (r)
         {
             case Group.LPrimenT:
-                return LPriment(d, AvgT2, 0.5);
+                return LPriment(d, AvgT2, ReferenceReverberationTimeDefault);
             case Group.LPrimen:
             case Group.Ln:
-                return LPrimen(d, Eas, 10);
+                return LPrimen(d, Eas, ReferenceArea);
             default:
                 throw new ArgumentException(nameof(Group));
         }

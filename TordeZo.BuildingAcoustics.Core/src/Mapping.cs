@@ -12,10 +12,9 @@ namespace TordeZo.BuildingAcoustics.Core
             var mapping = new Mapping();
             // One entry per group in Groups.Mapped, with the group's own name as the starting
             // nickname.
-            foreach (var block in Groups.Mapped)
+            foreach (var group in Groups.Mapped)
             {
-                var blockNickname = new GroupNickname(block, block.ToString());
-                mapping.List.Add(blockNickname);
+                mapping.List.Add(new GroupNickname(group, group.ToString()));
             }
             return mapping;
         }
@@ -34,11 +33,11 @@ namespace TordeZo.BuildingAcoustics.Core
             }
             else
             {
-                foreach (var blockNickname in mapping.List)
+                foreach (var groupNickname in mapping.List)
                 {
-                    var m = List.FirstOrDefault(x => x.Group == blockNickname.Group);
+                    var m = List.FirstOrDefault(x => x.Group == groupNickname.Group);
                     if (m != null)
-                        m.Nickname = blockNickname.Nickname;
+                        m.Nickname = groupNickname.Nickname;
                 }
             }
         }

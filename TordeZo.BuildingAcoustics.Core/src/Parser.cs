@@ -461,7 +461,7 @@ namespace TordeZo.BuildingAcoustics.Core
 
             // If the header row mentions T30, the values are labelled T30; otherwise they are
             // labelled T20.
-            var usT20 = line.Contains(T30_STRING) ? T30_STRING : T20_STRING;
+            var rt60Method = line.Contains(T30_STRING) ? T30_STRING : T20_STRING;
 
             if (string.IsNullOrEmpty(sr.ReadLine()))
                 throw new InvalidDataException(string.Format(NOT_FOUND, "RT60 Units"));
@@ -491,7 +491,7 @@ namespace TordeZo.BuildingAcoustics.Core
 
             var pm = new ParsedMeasurement(_filename, _isRt60,
                 DeviceSN, _micType, _micSN, _is1ThirdOctave, _range,
-                ImportLevel.Eq, startDateTime, endDateTime, usT20, cnvrtd, null);
+                ImportLevel.Eq, startDateTime, endDateTime, rt60Method, cnvrtd, null);
 
             return new List<ParsedMeasurement> { pm };
 
@@ -502,25 +502,25 @@ namespace TordeZo.BuildingAcoustics.Core
             // This skips the line that directly follows the results header.
             sr.ReadLine();
 
-            var line = sr.ReadLine(); ;
+            var line = sr.ReadLine();
             if (string.IsNullOrEmpty(line))
                 throw new InvalidDataException(string.Format(NOT_FOUND, "RT60 Headers"));
 
             // The first five columns are row metadata. The remaining headers repeat per band, and
             // Distinct reduces them to one group, so headers.Count is the number of columns per
             // band.
-            var headers = line.Split(SEPARATOR).Skip(5).Distinct().Select(x => x.Trim()).ToList();
+            var headers = line.Split(SEPARATOR).Skip(START_INDEX_RT60_XL3).Distinct().Select(x => x.Trim()).ToList();
 
-            string usT20;
+            string rt60Method;
             // When both are present, T20 is preferred over T30.
             if (headers.Contains(T20_STRING))
-                usT20 = T20_STRING;
+                rt60Method = T20_STRING;
             else if (headers.Contains(T30_STRING))
-                usT20 = T30_STRING;
+                rt60Method = T30_STRING;
             else
                 throw new InvalidDataException(string.Format(NOT_FOUND, "T20/T30"));
 
-            var indexT2030Column = headers.IndexOf(usT20);
+            var indexT2030Column = headers.IndexOf(rt60Method);
 
             line = sr.ReadLine();
             if (string.IsNullOrEmpty(line))
@@ -542,21 +542,21 @@ namespace TordeZo.BuildingAcoustics.Core
                 if (_is1ThirdOctave)
                 {
                     for (var i = 0; i < 21; i++)
-                        cnvrtd[i] = ParseValue(values[5 + i * headers.Count + indexT2030Column]);
+                        cnvrtd[i] = ParseValue(values[START_INDEX_RT60_XL3 + i * headers.Count + indexT2030Column]);
                 }
                 else
                 {
                     for (var i = 0; i < 7; i++)
                     {
                         cnvrtd[3 * i] = double.NaN;
-                        cnvrtd[3 * i + 1] = ParseValue(values[5 + i * headers.Count + indexT2030Column]);
+                        cnvrtd[3 * i + 1] = ParseValue(values[START_INDEX_RT60_XL3 + i * headers.Count + indexT2030Column]);
                         cnvrtd[3 * i + 2] = double.NaN;
                     }
                 }
 
                 var pm = new ParsedMeasurement(_filename + " " + description, _isRt60,
                     DeviceSN, _micType, _micSN, _is1ThirdOctave, _range,
-                    ImportLevel.Eq, startDateTime, endDateTime, usT20, cnvrtd, null);
+                    ImportLevel.Eq, startDateTime, endDateTime, rt60Method, cnvrtd, null);
                 ret.Add(pm);
             }
 
@@ -616,10 +616,10 @@ namespace TordeZo.BuildingAcoustics.Core
                     if (_is1ThirdOctave)
                     {
                         for (var j = 0; j < 21; j++)
-                            cnvrtd[j] = Const.ConvertToZWeighting(mid, j, ParseValue(values[9 + i + j]));
-                        // This uses the same step as RTA_CARDINALITY. Together with the loop's
-                        // increment, it advances 37 columns after a third-octave block.
-                        i += 36;
+                            cnvrtd[j] = Const.ConvertToZWeighting(mid, j, ParseValue(values[START_INDEX_RTA_XL2 + i + j]));
+                        // Together with the loop's increment, it advances 37 columns after a
+                        // third-octave block.
+                        i += RTA_CARDINALITY;
                     }
                     else
                     {
@@ -775,7 +775,7 @@ namespace TordeZo.BuildingAcoustics.Core
 
             string str;
             var checkSumSb = new StringBuilder();
-            var checkSum = true;
+            var inPropertySection = true;
 
             while ((str = sr.ReadLine()) != null && !str.StartsWith(CHECKSUM_STRING))
             {
@@ -784,18 +784,18 @@ namespace TordeZo.BuildingAcoustics.Core
                 // Properties are collected only up to the results header. Lines after it still
                 // feed the checksum text.
                 if (str.StartsWith(RESULTS_STRING_XL3SI))
-                    checkSum = false;
+                    inPropertySection = false;
 
                 // Property lines are recognised by a leading tab.
-                if (!checkSum || str == string.Empty || str[0] != '\t')
+                if (!inPropertySection || str == string.Empty || str[0] != SEPARATOR)
                     continue;
 
-                var key = str.Trim('\t').Split('\t');
+                var key = str.Trim(SEPARATOR).Split(SEPARATOR);
                 if (key.Length < 2) continue;
 
                 // A trailing colon is removed from the key. A key seen twice keeps the later
                 // value.
-                props[key[0].Trim().TrimEnd(':')] = key[1].Trim();
+                props[key[0].Trim().TrimEnd(COLON)] = key[1].Trim();
             }
 
             // A null here means the input ended before the checksum marker was found.
@@ -808,7 +808,7 @@ namespace TordeZo.BuildingAcoustics.Core
             if (!props.ContainsKey(DEVICE_INFO_STRING))
                 throw new ArgumentException(string.Format(NOT_FOUND, DEVICE_INFO_STRING));
 
-            var splitted = props[DEVICE_INFO_STRING].Split(',');
+            var splitted = props[DEVICE_INFO_STRING].Split(COMMA_SEPARATOR_CHAR);
             if (splitted.Length < 2)
                 throw new ArgumentException(string.Format(ERROR_PARSING, DEVICE_INFO_STRING));
 

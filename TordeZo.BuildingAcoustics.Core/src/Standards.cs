@@ -49,7 +49,7 @@ namespace TordeZo.BuildingAcoustics.Core
                 case StandardFamily.Nen5077:
                     return family + (addPartDescription ? " - " + part : string.Empty);
                 case StandardFamily.Astm:
-                    string n2 = standardPart switch
+                    string designation = standardPart switch
                     {
                         StandardPart.Airborne => "E336",
                         StandardPart.Impact => "E1007",
@@ -57,7 +57,7 @@ namespace TordeZo.BuildingAcoustics.Core
                         _ => throw new ArgumentOutOfRangeException(nameof(standardPart), standardPart, null)
                     };
 
-                    return string.Format(format, family, n2, part);
+                    return string.Format(format, family, designation, part);
                 case StandardFamily.Iso10140:
                     // Reuses n from the branch above. ISO 10140 has no facade part, so Facade
                     // throws.
@@ -290,7 +290,7 @@ namespace TordeZo.BuildingAcoustics.Core
                 case StandardFamily.Gbt19889_2020:
                     return standardPart == StandardPart.Impact ? 1.0 : 0.9;
                 case StandardFamily.Iso10140:
-                    return standardPart == StandardPart.Impact ? Groups.IsDelta(@group) ? 1.1 : 1.5 : 1.2;
+                    return standardPart == StandardPart.Impact ? Groups.IsDelta(group) ? 1.1 : 1.5 : 1.2;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(standardFamily), standardFamily, null);
             }

@@ -57,8 +57,7 @@ namespace TordeZo.BuildingAcoustics.Core.Data
             // Stamping the current version before serializing makes it the first property written,
             // which Deserialize relies on when it checks the start of the text.
             Version = CurrentVersion;
-            var serialized = JsonConvert.SerializeObject(this);
-            return serialized;
+            return JsonConvert.SerializeObject(this);
         }
 
         public static DataModel Deserialize(string s)
