@@ -58,7 +58,7 @@ public class MainViewModel: BindableBase
 	/// <summary>
 	/// Max imports use 12 frequency bands, Eq and E imports use 21.
 	/// </summary>
-	public int MaxFrequencyIndex => ImportLevel == ImportLevel.Max ? 12 : 21;
+	public int MaxFrequencyIndex => ImportLevel == ImportLevel.Max ? 12 : Const.AirborneFrequenciesCount;
 	private TestArrangement _testArrangement;
 
 	public TestArrangement TestArrangement
@@ -141,9 +141,9 @@ public class MainViewModel: BindableBase
 		get => _sourceRoomVolume;
 		set
 		{
-			// Minimum room volume when corner positions are supported: 10 in the metric unit (Unit
-			// 0), otherwise 353.1 in the other unit. Values below it are raised silently.
-			double min = Settings.Unit == 0 ? 10 : 353.1;
+			// Minimum room volume when corner positions are supported: 10 in meters, otherwise
+			// 353.1 in feet. Values below it are raised silently.
+			double min = Settings.Unit == Unit.Meters ? 10 : 353.1;
 			if( Standards.SupportsCorner(StandardFamily, StandardPart, SoundSource, MeasurementMethod) && value < min )
 				value = min;
 
@@ -162,7 +162,7 @@ public class MainViewModel: BindableBase
 		get => _receivingRoomVolume;
 		set
 		{
-			double min = Settings.Unit == 0 ? 10 : 353.1;
+			double min = Settings.Unit == Unit.Meters ? 10 : 353.1;
 			if( Standards.SupportsCorner(StandardFamily, StandardPart, SoundSource, MeasurementMethod) && value < min )
 				value = min;
 
@@ -520,7 +520,7 @@ public class MainViewModel: BindableBase
 			// NaN ratings are shown as "---" instead of being parsed from the formatted value.
 			if( double.IsNaN(_partition.Rating[group]) )
 			{
-				sb.Append($"{new RatingValue(group, AngleOfIncidence, MeasurementMethod, double.NaN).RatingNameWithSubscript}={"---"}  ");
+				sb.Append($"{new RatingValue(group, AngleOfIncidence, MeasurementMethod, double.NaN).RatingNameWithSubscript}=---  ");
 				continue;
 			}
 
@@ -536,10 +536,10 @@ public class MainViewModel: BindableBase
 			int indexMin = ratingValue.IndexOf('=') + 2;
 
 			//length of the value up to the next space
-			int indexMax = ratingValue.IndexOf(' ', indexMin) - indexMin;
+			int length = ratingValue.IndexOf(' ', indexMin) - indexMin;
 
 			//create substring from and to the found indices
-			string value = ratingValue.Substring(indexMin, indexMax);
+			string value = ratingValue.Substring(indexMin, length);
 
 			//only append the rating value as single value
 			sb.Append($"{rv.RatingNameWithSubscript}={value}  ");
@@ -668,7 +668,7 @@ public class MainViewModel: BindableBase
 		//Standard BB93
 		if( StandardFamily == StandardFamily.BB93 )
 			if( group == Group.DnT || group == Group.LPrimenT )
-				name = name.Replace("w", $"{"w"}({Settings.Tmfmax:0.0}s)");
+				name = name.Replace("w", $"w({Settings.Tmfmax:0.0}s)");
 
 		string value = Const.ToNtiString(rv.Value, "0");
 
@@ -680,7 +680,7 @@ public class MainViewModel: BindableBase
 			if( StandardPart != StandardPart.Facade )
 				return $"{name} = {value} dB";
 			else
-				return $"{name} ({AngleOfIncidence}{"°"}) = {value} dB";
+				return $"{name} ({AngleOfIncidence}°) = {value} dB";
 
 		// For example 9.73 gives 9.7 when the uncertainty is shown, and -56.28 gives -56 when it
 		// is not.
@@ -692,7 +692,7 @@ public class MainViewModel: BindableBase
 			if( Settings.Uncertainty )
 			{
 				double uncertainty = Standards.ToUncertaintyCorrectionValue(StandardFamily, StandardPart, group);
-				return $"{name} = {value} dB {"±"} {uncertainty:0.0} dB";
+				return $"{name} = {value} dB ± {uncertainty:0.0} dB";
 			}
 
 			return $"{name} = {value} dB";
@@ -709,7 +709,7 @@ public class MainViewModel: BindableBase
 					return $"{name} = {value} dB";   //no uncertainty
 
 				double uncertainty = Standards.ToUncertaintyCorrectionValue(StandardFamily, StandardPart, group);
-				return $"{name} = {value} dB {"±"} {uncertainty:0.0} dB";
+				return $"{name} = {value} dB ± {uncertainty:0.0} dB";
 			}
 
 			return $"{name} = {value} dB";
@@ -725,14 +725,14 @@ public class MainViewModel: BindableBase
 					return $"{name} = {value} dB";
 			}
 
-			double uncertainty2 = Standards.ToUncertaintyCorrectionValue(StandardFamily, StandardPart, group);
-			return $"{name} = {value} dB {"±"} {uncertainty2:0.0} dB";
+			double uncertainty = Standards.ToUncertaintyCorrectionValue(StandardFamily, StandardPart, group);
+			return $"{name} = {value} dB ± {uncertainty:0.0} dB";
 		}
 
 		//no uncertainty, show correction constants for all blocks
 		StringValue[] corrections = _partition.RatingCorrections[group];
 		string correction = StandardPart == StandardPart.Impact ? corrections[0].ValueToString() : $"{corrections[0].ValueToString()}; {corrections[4].ValueToString()}";
-		string correctionName = StandardPart == StandardPart.Impact ? $"{"C"}_{{{"I"}}}" : $"{"C"};{"C"}_{{{"tr"}}}";
+		string correctionName = StandardPart == StandardPart.Impact ? "C_{I}" : "C;C_{tr}";
 		return $"{name}({correctionName}) = {value} ({correction}) dB";
 	}
 
@@ -755,15 +755,15 @@ public class MainViewModel: BindableBase
 				// SIA 181 totals subtract the volume correction, and impact totals add it. For
 				// example, DnT 50 with C -1 in a 250 volume room gives 50 - 1 - 2 = 47.
 				double dnTot = rv.Value + corrections[0].Value - VolumeCorrection(ReceivingRoomVolume);
-				return $"{"D"}_{{{"i,tot"}}} = {Const.ToNtiString(dnTot, "0.#")} dB";
+				return $"D_{{i,tot}} = {Const.ToNtiString(dnTot, "0.#")} dB";
 			case Group.LPrimenT:
 				// A negative impact correction is not applied: Max(C, 0) only ever increases the
 				// total.
 				double lpnTot = rv.Value + Math.Max(corrections[0].Value, 0) + VolumeCorrection(ReceivingRoomVolume);
-				return $"{"L"}'_{{{"tot"}}} = {Const.ToNtiString(lpnTot, "0.#")} dB";
+				return $"L'_{{tot}} = {Const.ToNtiString(lpnTot, "0.#")} dB";
 			case Group.DlsComma2mCommanT:
 				double dn2mTot = rv.Value + corrections[4].Value - VolumeCorrection(ReceivingRoomVolume);
-				return $"{"D"}_{{{"e,tot"}}} = {Const.ToNtiString(dn2mTot, "0.#")} dB";
+				return $"D_{{e,tot}} = {Const.ToNtiString(dn2mTot, "0.#")} dB";
 			}
 		}
 
@@ -776,14 +776,14 @@ public class MainViewModel: BindableBase
 				// SIA 181 2020 uses correction index 5 for the Di50 total and no volume
 				// correction.
 				double dnTot50 = rv.Value + corrections[5].Value;
-				return $" {"D"}_{{{"i,tot"}}} = {Const.ToNtiString(dnTot, "0.#")} dB{'\n'}{"D"}_{{{"i50,tot"}}} = {Const.ToNtiString(dnTot50, "0.#")} dB";
+				return $" D_{{i,tot}} = {Const.ToNtiString(dnTot, "0.#")} dB\nD_{{i50,tot}} = {Const.ToNtiString(dnTot50, "0.#")} dB";
 			case Group.LPrimenT:
 				double lpnTot = rv.Value + Math.Max(corrections[0].Value, 0);
-				return $"{"L"}'_{{{"tot"}}} = {Const.ToNtiString(lpnTot, "0.#")} dB";
+				return $"L'_{{tot}} = {Const.ToNtiString(lpnTot, "0.#")} dB";
 			case Group.DlsComma2mCommanT:
 			case Group.D45DegreeCommanT:
 				double dn2mTot = rv.Value + corrections[4].Value;
-				return $"{"D"}_{{{"e,tot"}}} = {Const.ToNtiString(dn2mTot, "0.#")} dB";
+				return $"D_{{e,tot}} = {Const.ToNtiString(dn2mTot, "0.#")} dB";
 			}
 		}
 
@@ -797,7 +797,7 @@ public class MainViewModel: BindableBase
 				// 10*log10(0.4), about -4.0, so about 4 dB is added. A zero T0 or area yields
 				// infinity or NaN.
 				double dnkp = Partition.Round(dnk - (10 * Math.Log10(0.16 * ReceivingRoomVolume / Settings.T0 / AreaOfCommonPartition)), 0);
-				return $" {"D"}_{{{"nT,A"}}} = {Const.ToNtiString(Partition.Round(dnk, 0), "0.#")} dB{'\n'}{"D"}_{{{"nT,A,k"}}} = {Const.ToNtiString(dnkp, "0.#")} dB";
+				return $" D_{{nT,A}} = {Const.ToNtiString(Partition.Round(dnk, 0), "0.#")} dB\nD_{{nT,A,k}} = {Const.ToNtiString(dnkp, "0.#")} dB";
 			case Group.LPrimenT:
 				double ltot = 0;
 				for( int i = 3; i <= 18; i++ )   // evaluation from 100 Hz to 3150 Hz
@@ -805,17 +805,17 @@ public class MainViewModel: BindableBase
 				// Energy sum of bands 3 to 18, then 15 dB subtracted and the result rounded to
 				// whole dB.
 				dnk = Partition.Round((10 * Math.Log10(ltot)) - 15, 0);
-				return $"{"L"}'_{{{"nT,A"}}} = {Const.ToNtiString(dnk, "0.#")} dB";
+				return $"L'_{{nT,A}} = {Const.ToNtiString(dnk, "0.#")} dB";
 			case Group.G:
 				double gkp = Partition.Round(rv.Value - (10 * Math.Log10(0.16 * ReceivingRoomVolume / Settings.T0 / AreaOfCommonPartition)), 0);
-				return $"{"G"}_{{{"A,k"}}} = {Const.ToNtiString(gkp, "0.#")} dB (C_{{r,p}} = {Settings.Crp}, C_{{l,p}} = {Settings.Clp})";
+				return $"G_{{A,k}} = {Const.ToNtiString(gkp, "0.#")} dB (C_{{r,p}} = {Settings.Crp}, C_{{l,p}} = {Settings.Clp})";
 			}
 		}
 
 		if( group == Group.DeltaL )
 		{
 			double lin = rv.Value + corrections[0].Value;
-			return $"{"Δ"}L_{{{"lin"}}} = {Const.ToNtiString(lin, "0.#")} dB";
+			return $"ΔL_{{lin}} = {Const.ToNtiString(lin, "0.#")} dB";
 		}
 
 		return null;
@@ -900,7 +900,7 @@ public class MainViewModel: BindableBase
 		Measurements.Clear();
 
 		OxyThickness plotMargins = new(30, 0, 5, 28);
-		OxyThickness titlePadding = new(double.NaN, 0, 0, double.NaN);
+		OxyThickness resultsPlotMargins = new(double.NaN, 0, 0, double.NaN);
 		OxyColor major = OxyColor.FromArgb(40, 0, 0, 139);
 		OxyColor minor = OxyColor.FromArgb(20, 0, 0, 139);
 
@@ -993,7 +993,7 @@ public class MainViewModel: BindableBase
 			AxisTitleDistance = 16
 		};
 
-		PlotModel rtc60ayChart = new()
+		PlotModel rt60Chart = new()
 		{
 			Title = Properties.Resources.Text_Reverberation_Time,
 			TitleFontWeight = 1,
@@ -1002,12 +1002,12 @@ public class MainViewModel: BindableBase
 			IsLegendVisible = false,
 			PlotMargins = plotMargins
 		};
-		rtc60ayChart.Axes.Add(xAxisT);
-		rtc60ayChart.Axes.Add(yAxisT);
+		rt60Chart.Axes.Add(xAxisT);
+		rt60Chart.Axes.Add(yAxisT);
 
 		//reuse image object
-		ReuseImageAnnotation(Rt60Chart, rtc60ayChart);
-		Rt60Chart = rtc60ayChart;
+		ReuseImageAnnotation(Rt60Chart, rt60Chart);
+		Rt60Chart = rt60Chart;
 		OnPropertyChanged(nameof(Rt60Chart));
 
 		//Calculations
@@ -1101,7 +1101,7 @@ public class MainViewModel: BindableBase
 
 		PlotModel resultsChart = new()
 		{
-			PlotMargins = titlePadding
+			PlotMargins = resultsPlotMargins
 		};
 		resultsChart.Axes.Add(xAxisR);
 		resultsChart.Axes.Add(yAxisR);
@@ -1597,8 +1597,7 @@ public class MainViewModel: BindableBase
 			if( s.Tag != null )
 				if( s.Tag is not Calculation )
 				{
-					Measurement measurement = s.Tag as Measurement;
-					if( measurement != null )
+					if( s.Tag is Measurement )
 						s.Color = s.Tag == m ? OxyColors.Black : SetTransparency(m.Color);
 				}
 
@@ -1712,9 +1711,7 @@ public class MainViewModel: BindableBase
 		if( !equipmentList.Any() )
 			return null;
 
-		string services = Properties.Resources.Text_Equipment1;
-		string equipments = string.Join(", ", equipmentList);
-		return $"{services}{equipments}";
+		return $"{Properties.Resources.Text_Equipment1}{string.Join(", ", equipmentList)}";
 	}
 
 	private static string GetEquipment(string deviceSN, string micType, string micSN)
