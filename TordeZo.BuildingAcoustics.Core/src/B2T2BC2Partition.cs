@@ -14,7 +14,7 @@ namespace TordeZo.BuildingAcoustics.Core
         protected double[] AvgT2F { get; }
 
         internal B2T2BC2Partition(ProjectSettings settings, IList<Measurement> measurements,
-            double receivingRoomVolume) : base(settings, measurements, receivingRoomVolume, maxFrequencyIndex: 21)
+            double receivingRoomVolume) : base(settings, measurements, receivingRoomVolume, maxFrequencyIndex: N)
         {
             BC2 = EnabledMeasurements(Group.BC2, 0);
             MaxBC2 = Max(BC2);

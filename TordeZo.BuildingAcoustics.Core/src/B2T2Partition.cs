@@ -16,7 +16,7 @@ namespace TordeZo.BuildingAcoustics.Core
         protected bool T2IsUsed;
 
         internal B2T2Partition(ProjectSettings settings, IList<Measurement> measurements, double receivingRoomVolume,
-            int maxFrequencyIndex = 21) : base(settings, measurements)
+            int maxFrequencyIndex = N) : base(settings, measurements)
         {
             ReceivingRoomVolume = receivingRoomVolume;
             // T2 is required only when no enabled result is a simple difference. It is used when

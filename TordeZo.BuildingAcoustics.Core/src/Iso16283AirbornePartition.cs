@@ -338,7 +338,7 @@ internal class Iso16283AirbornePartition : Iso16283ImpactPartition
             case Group.Dn:
             case Group.DlsComma2mComman:
             case Group.D2mComman:
-                return Dn(d, Eas, 10);
+                return Dn(d, Eas, ReferenceArea);
             case Group.RPrime:
                 return RPrime(d, Eas, AreaOfCommonPartition);
             case Group.RPrime45Degree:

@@ -32,7 +32,7 @@ internal class Iso16283ImpactPartition : B2T2BC2Partition
         {
             StandardFamily.Nen5077 => settings.T0,
             StandardFamily.BB93 => settings.Tmfmax,
-            _ => 0.5
+            _ => ReferenceReverberationTimeDefault
         };
 
         SupportsCorner = supportsCorner;
@@ -49,9 +49,9 @@ internal class Iso16283ImpactPartition : B2T2BC2Partition
         {
             AvgL2[pos] = Aggregate(L2[pos]);
             MaxC2[pos] = Max(C2[pos]);
-            // L2 is corrected against the averaged background AvgB2 over indices 1 to 21, while
-            // corner maxima use MaxBC2.
-            AvgL2B[pos] = BackgroundCorrection(AvgL2[pos], AvgB2, 1, 21, true);
+            // L2 is corrected against the averaged background AvgB2 (flagging all bands), while
+            // corner maxima use MaxBC2 (never flagged).
+            AvgL2B[pos] = BackgroundCorrection(AvgL2[pos], AvgB2, 1, N, true);
             MaxC2B[pos] = BackgroundCorrection(MaxC2[pos], MaxBC2, 1, 0, true);
             // Without corner support the background-corrected average passes through unchanged, so
             // AvgL2C always holds the level fed to ResultFunction.
@@ -153,7 +153,7 @@ internal class Iso16283ImpactPartition : B2T2BC2Partition
         var calculation = new Calculation(CalculationType.Average, new(Group.L2, pos), AvgL2[pos], Mapping);
         Calculations.Add(calculation);
         calculation.Children.AddRange(allMeasurements);
-        var lastL2CalculationType = calculation;
+        var lastL2Calculation = calculation;
 
         // The background node is added only when AvgB2 exists, and the corrected step only when
         // the correction changed the data, so the tree shows only the steps that took effect.
@@ -161,10 +161,10 @@ internal class Iso16283ImpactPartition : B2T2BC2Partition
         {
             calculation.Children.Add(new Calculation(CalculationType.Average, new(Group.B2, 0), AvgB2, Mapping));
 
-            if (CorrectionApplied(lastL2CalculationType.Data, AvgL2B[pos]))
+            if (CorrectionApplied(lastL2Calculation.Data, AvgL2B[pos]))
             {
-                lastL2CalculationType = new Calculation(CalculationType.Background, new(Group.L2, pos), AvgL2B[pos], Mapping);
-                calculation.Children.Add(lastL2CalculationType);
+                lastL2Calculation = new Calculation(CalculationType.Background, new(Group.L2, pos), AvgL2B[pos], Mapping);
+                calculation.Children.Add(lastL2Calculation);
             }
         }
 
@@ -173,16 +173,16 @@ internal class Iso16283ImpactPartition : B2T2BC2Partition
         if (ReceivingRoomVolume < 24.5 && MaxC2B[pos] != null)
         {
             calculation.Children.Add(new Calculation(CalculationType.Max, new(Group.C2, pos), MaxC2B[pos], Mapping));
-            if (CorrectionApplied(lastL2CalculationType.Data, AvgL2C[pos]))
+            if (CorrectionApplied(lastL2Calculation.Data, AvgL2C[pos]))
             {
-                lastL2CalculationType = new Calculation(CalculationType.LowFrequency, new(Group.C2, pos), AvgL2C[pos], Mapping);
-                calculation.Children.Add(lastL2CalculationType);
+                lastL2Calculation = new Calculation(CalculationType.LowFrequency, new(Group.C2, pos), AvgL2C[pos], Mapping);
+                calculation.Children.Add(lastL2Calculation);
             }
         }
 
         // Returns the last step applied, whether plain average, background or low-frequency, so
         // callers see the level actually used.
-        return lastL2CalculationType;
+        return lastL2Calculation;
     }
 
     protected void GetC2Calculations(int pos)
@@ -256,7 +256,7 @@ internal class Iso16283ImpactPartition : B2T2BC2Partition
         switch (resultGroup)
         {
             case Group.LPrimenT: return LPriment(d, AvgT2F, ReferenceReverberationTime);
-            case Group.LPrimen: return LPrimen(d, Eas, 10.0);
+            case Group.LPrimen: return LPrimen(d, Eas, ReferenceArea);
             // Only LPrimenT and LPrimen are handled here; any other group in ResultGroups throws.
             default: throw new ArgumentException("Group");
         }

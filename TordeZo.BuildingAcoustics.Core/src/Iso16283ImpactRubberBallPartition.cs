@@ -62,13 +62,13 @@ internal class Iso16283ImpactRubberBallPartition : B2T2Partition
     {
         // Keeps the 21-element spectrum layout while setting bands from MaxFrequencyIndex up to
         // NaN, so out-of-range bands are not mistaken for zero.
-        var r = new double[21];
+        var r = new double[N];
         for (var i = 0; i < MaxFrequencyIndex; i++)
         {
             r[i] = d[i];
         }
 
-        for (var i = MaxFrequencyIndex; i < 21; i++)
+        for (var i = MaxFrequencyIndex; i < N; i++)
         {
             r[i] = double.NaN;
         }
@@ -124,13 +124,12 @@ internal class Iso16283ImpactRubberBallPartition : B2T2Partition
                 continue;
             }
 
-            var tempResult2 = AggregateResult(resultListListDictionary[resultGroup]);
             // DeltaLr is RefL minus the measured level per band; a null result stores nothing.
-            var tempResult3 = Difference(RefL, tempResult2);
+            var deltaLr = Difference(RefL, AggregateResult(resultListListDictionary[resultGroup]));
 
-            if (tempResult3 != null)
+            if (deltaLr != null)
             {
-                Result[resultGroup] = Clip(tempResult3);
+                Result[resultGroup] = Clip(deltaLr);
             }
         }
 
@@ -160,19 +159,19 @@ internal class Iso16283ImpactRubberBallPartition : B2T2Partition
         var calculation = new Calculation(CalculationType.Average, new Block(Group.L2, pos), AvgL2[pos], Mapping);
         Calculations.Add(calculation);
         calculation.Children.AddRange(allMeasurements);
-        var lastL2CalculationType = calculation;
+        var lastL2Calculation = calculation;
 
         if (AvgB2 != null)
         {
             calculation.Children.Add(new Calculation(CalculationType.Average, new Block(Group.B2, 0), AvgB2, Mapping));
 
-            if (CorrectionApplied(lastL2CalculationType.Data, AvgL2B[pos]))
+            if (CorrectionApplied(lastL2Calculation.Data, AvgL2B[pos]))
             {
-                lastL2CalculationType = new Calculation(CalculationType.Background, new Block(Group.L2, pos), AvgL2B[pos], Mapping);
-                calculation.Children.Add(lastL2CalculationType);
+                lastL2Calculation = new Calculation(CalculationType.Background, new Block(Group.L2, pos), AvgL2B[pos], Mapping);
+                calculation.Children.Add(lastL2Calculation);
             }
         }
-        return lastL2CalculationType;
+        return lastL2Calculation;
     }
 
     protected void GetDeltaCalculations()

@@ -262,11 +262,11 @@ namespace TordeZo.BuildingAcoustics.Core
                 return null;
             }
 
-            var qlims = new double[N];
+            var result = new double[N];
             for (var i = 0; i < N; i++) {
-                qlims[i] = maxCx != null && roomVolume < 24.5 && i < 3 ? TenLog10(Pow10Div10(maxCx[i]) + 2 * Pow10Div10(avgLx[i]), 3) : avgLx[i];
+                result[i] = maxCx != null && roomVolume < 24.5 && i < 3 ? TenLog10(Pow10Div10(maxCx[i]) + 2 * Pow10Div10(avgLx[i]), 3) : avgLx[i];
             }
-            return qlims;
+            return result;
         }
 
         /// <summary>
@@ -280,33 +280,33 @@ namespace TordeZo.BuildingAcoustics.Core
                 return null;
             }
 
-            var rls1p = new double[N];
+            var result = new double[N];
             for (var i = 0; i < N; i++) {
                 if (avgB2 == null) {
-                    rls1p[i] = avgL2[i];
+                    result[i] = avgL2[i];
                     continue;
                 }
 
                 var delta = avgL2[i] - avgB2[i];
                 if (useBigArea && delta >= BigArea) {
-                    rls1p[i] = avgL2[i];
+                    result[i] = avgL2[i];
                     continue;
                 }
 
                 if (delta > SmallArea) {
                     // Example: L = 50, B = 43 gives 10·log10(10^5 − 10^4.3) ≈ 49.0 dB.
-                    rls1p[i] = TenLog10(Pow10Div10(Round(avgL2[i], digits)) - Pow10Div10(Round(avgB2[i], digits)), 1);
+                    result[i] = TenLog10(Pow10Div10(Round(avgL2[i], digits)) - Pow10Div10(Round(avgB2[i], digits)), 1);
                     continue;
                 }
 
                 // Difference too small for energetic subtraction: a fixed amount is taken off and
                 // the band is flagged, but only below maxFrequencyIndex.
-                rls1p[i] = avgL2[i] - CorrectionConstant;
+                result[i] = avgL2[i] - CorrectionConstant;
                 if (i < maxFrequencyIndex) {
                     Flags[i] = true;
                 }
             }
-            return rls1p;
+            return result;
         }
 
         /// <summary>
@@ -318,16 +318,16 @@ namespace TordeZo.BuildingAcoustics.Core
                 return null;
             }
 
-            var rr3p = new double[N];
+            var result = new double[N];
             for (var i = 0; i < N; i++) {
                 if (avgL1D == null) {
-                    rr3p[i] = avgB2[i];
+                    result[i] = avgB2[i];
                     continue;
                 }
 
-                rr3p[i] = TenLog10(Pow10Div10(avgB2[i]) + Pow10Div10(avgL1D[i]), 1);
+                result[i] = TenLog10(Pow10Div10(avgB2[i]) + Pow10Div10(avgL1D[i]), 1);
             }
-            return rr3p;
+            return result;
         }
 
         protected static double[] Difference(double[] m1, double[] m2)
@@ -639,12 +639,11 @@ namespace TordeZo.BuildingAcoustics.Core
         }
 
         /// <summary>
-        /// ReferenceArea is 10, so this is 10^(v/10); changing ReferenceArea changes every dB
-        /// conversion.
+        /// Converts a level in dB to an energy ratio: 10^(v/10).
         /// </summary>
         protected static double Pow10Div10(double value)
         {
-            return Math.Pow(ReferenceArea, value / ReferenceArea);
+            return Math.Pow(10, value / 10);
         }
 
         protected static double Round10Log10(double value, int count, int digits)
@@ -654,7 +653,7 @@ namespace TordeZo.BuildingAcoustics.Core
 
         protected static double TenLog10(double value, int count = 1)
         {
-            return ReferenceArea * Math.Log10(value / count);
+            return 10 * Math.Log10(value / count);
         }
 
         public static double Round(double value, int digits = 1)
@@ -685,7 +684,7 @@ namespace TordeZo.BuildingAcoustics.Core
             }
 
             // Example: 1234 with 3 figures scales by 10^4 to 0.1234, rounds to 0.123, giving 1230.
-            var a = Math.Pow(ReferenceArea, Math.Floor(Math.Log10(Math.Abs(value))) + 1);
+            var a = Math.Pow(10, Math.Floor(Math.Log10(Math.Abs(value))) + 1);
             return a * Round(value / a, figures);
         }
 
