@@ -91,8 +91,7 @@ namespace TordeZo.BuildingAcoustics.Core
 
                 Result[r] = ltot;
 
-                // Both the uncertainty and the deficiency tolerance passed to the shift use this
-                // one setting.
+                // The shift search steps up and back down by this one step size.
                 var uncertainties = Settings.Uncertainty ? 0.1 : 1.0;
                 var shift = Partition.ImpactCalculateShift(Result[r], 0.0, uncertainties, uncertainties, Const.ImpactReferenceContour);
                 ShiftedReference[r] = Partition.Add(Const.ImpactReferenceContour, shift);
